@@ -20,7 +20,7 @@ sealed class GameNoticePopup: Form
     /// WM_MOUSEACTIVATE answered with MA_NOACTIVATEANDEAT, so a click neither activates the window
     /// nor reaches it.
     /// </summary>
-    protected override void WndProc(ref Message message) { if (message.Msg == 0x21) { message.Result = 3; return; } base.WndProc(ref message); }
+    protected override void WndProc(ref Message message) { if (message.Msg == 0x21) { message.Result = (IntPtr)3; return; } base.WndProc(ref message); }
     [DllImport("user32.dll")] static extern bool ShowWindow(IntPtr handle, int command);
     [DllImport("user32.dll")] static extern bool SetWindowPos(IntPtr handle, IntPtr after, int x, int y, int width, int height, uint flags);
     readonly BrandButton button = new() { Height = 44, Tag = "full-width" };

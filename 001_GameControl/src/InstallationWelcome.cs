@@ -31,7 +31,7 @@ sealed class InstallationWelcome: FlowLayoutPanel
             MaximumSize = new(420, 0), Font = new("Segoe UI", 17, FontStyle.Bold), Margin = new(0, 0, 0, 10) });
         Controls.Add(new Label { Text = TrayLanguage.Get("This computer is connected to your family.\n\nNext: a parent can add games and set limits at belvobex.com/dashboard or in the Belvobex parent app.\n\nYou can close this window. Belvobex keeps running in the background."),
             AutoSize = true, MaximumSize = new(420, 0), Margin = new(0, 0, 0, 12) });
-        var close = new StatusActionButton { Text = TrayLanguage.Get("Got it"), Height = 44, Tag = "full-width" };
+        var close = new BrandButton { Text = TrayLanguage.Get("Got it"), Height = 44, Tag = "full-width" };
         Controls.Add(close);
         error = new Label { AutoSize = true, MaximumSize = new(420, 0), Visible = false };
         Controls.Add(error);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.Json;
 using System.Windows.Forms;
 using GameControl;
+using Belvobex.Desktop;
 
 sealed class NotificationConsent : FlowLayoutPanel
 {
@@ -30,8 +31,8 @@ sealed class NotificationConsent : FlowLayoutPanel
         BackColor = Color.FromArgb(233, 241, 222); Visible = false;
         explanation = new Label { Text = TrayLanguage.Get("Get game-time warnings? If you say no, we will ask again after 45 days."), AutoSize = true, MaximumSize = new(420, 0), Margin = new(0, 0, 0, 10) };
         enabled = new CheckBox { Text = TrayLanguage.Get("Enable notifications"), AutoSize = true, MinimumSize = new(0, 40) };
-        later = new StatusActionButton { Text = TrayLanguage.Get("Not now"), Height = 44, Tag = "full-width" };
-        var settings = new StatusActionButton { Text = TrayLanguage.Get("Windows notification settings"), Height = 44, Tag = "full-width" };
+        later = new BrandButton { Text = TrayLanguage.Get("Not now"), Height = 44, Tag = "full-width" };
+        var settings = new BrandButton { Text = TrayLanguage.Get("Windows notification settings"), Height = 44, Tag = "full-width" };
         settings.Click += (_, _) => { try { Process.Start(new ProcessStartInfo("ms-settings:notifications") { UseShellExecute = true }); } catch { } };
         // The painting flag stops the programmatic Checked update in UpdateConnection from saving
         // again.

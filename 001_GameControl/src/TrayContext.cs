@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Windows.Forms;
 using GameControl;
+using BelvobexTray;
 
 /// <summary>
 /// Tray-only application context: owns the icon, the status window, the notice popup and a

@@ -36,7 +36,7 @@ public static class UpdateActivity
                     var name = process.ProcessName;
                     // No catalog process is in session 0. Querying inaccessible
                     // SYSTEM processes can spend the idle interactivity deadline.
-                    if (GameCatalog.MatchingProcesses(name).Any() && process.SessionId != 0)
+                    if (GameCatalog.MatchingProcesses([name]).Any() && process.SessionId != 0)
                     {
                         // A catalog name that is never treated as proof of a game, even outside
                         // session 0.

@@ -155,4 +155,3 @@ static class Program
         return 0;
     }
 }
-static class ApplicationConfiguration { public static void Initialize(){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.SetHighDpiMode(HighDpiMode.SystemAware);}}

@@ -38,8 +38,8 @@ public record DisplayStatus(
     [property: JsonPropertyName("game_stop")] GameStop? GameStop = null)
 {
     // Builds the snapshot from the local policy. With no policy, Rules is empty, HasPolicy is
-    // false and every policy-derived budget field stays null. Override expiry is always reported
-    // as false here. FindSystemTimeZoneById throws if policy.Timezone is not a known zone id.
+    // false and every policy-derived budget field stays null.
+    // FindSystemTimeZoneById throws if policy.Timezone is not a known zone id.
     public static DisplayStatus Create(
         Policy? policy,
         DateTimeOffset now,
@@ -52,7 +52,7 @@ public record DisplayStatus(
             Timezone: policy?.Timezone,
             Rules: policy?.Rules.Select(r => new DisplayRule(
                 r.App, r.Mode, r.Start, r.End, r.Days, r.AllowedUntil, r.Windows,
-                r.OverrideMode, r.OverrideUntil, OverrideExpiredAt: false)).ToArray()
+                r.OverrideMode, r.OverrideUntil)).ToArray()
                 ?? [],
             HasPolicy: policy is not null,
             Requests: requests,

@@ -24,14 +24,22 @@ sealed class ContentWindow
         form.Controls.Add(viewport);
         form.Shown += (_, _) => Fit();
         form.Resize += (_, _) => Arrange();
-        form.DpiChanged += (_, _) =>
-        {
-            // Forces a resize after a DPI change even if the content height stays the same.
-            lastPreferredHeight = -1;
-            // Deferred so the fit happens after the framework has rescaled the controls.
-            form.BeginInvoke(new Action(() => Fit()));
-        };
+        // Mono has neither DpiChanged nor DeviceDpi and fails a whole method that names one, so
+        // both stand in methods of their own that run only off Mono.
+        if (!OnMono) WatchDpi();
     }
+
+    static readonly bool OnMono = Type.GetType("Mono.Runtime") is not null;
+
+    void WatchDpi() => form.DpiChanged += (_, _) =>
+    {
+        // Forces a resize after a DPI change even if the content height stays the same.
+        lastPreferredHeight = -1;
+        // Deferred so the fit happens after the framework has rescaled the controls.
+        form.BeginInvoke(new Action(() => Fit()));
+    };
+
+    int Dpi() => form.DeviceDpi;
 
     /// <summary>
     /// Pins each panel to one width so labels wrap instead of widening the flow layout.
@@ -80,7 +88,7 @@ sealed class ContentWindow
         if (arranging || form.IsDisposed || form.WindowState == FormWindowState.Minimized) return;
         Rectangle work = workArea ?? Screen.FromControl(form).WorkingArea;
         // A 12-pixel margin at 96 DPI scales with the monitor; at 144 DPI it is 18.
-        int margin = (int)Math.Round(12d * form.DeviceDpi / 96d);
+        int margin = (int)Math.Round(12d * (OnMono ? 96 : Dpi()) / 96d);
         int maxWidth = Math.Max(1, work.Width - margin * 2);
         int maxHeight = Math.Max(1, work.Height - margin * 2);
         form.MinimumSize = Size.Empty;
