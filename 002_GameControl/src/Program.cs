@@ -4,5 +4,6 @@ using GameControl;
 // and the host runs as a console until stopped.
 var builder = Host.CreateApplicationBuilder(args);
 builder.Services.AddWindowsService(options => options.ServiceName = "GameControl");
+builder.Services.AddHostedService<Worker>();
 builder.Services.AddHostedService<AutomaticUpdate>();
 builder.Build().Run();

@@ -1,0 +1,72 @@
+// Stand-in for the family server, which this machine cannot reach. It plays the parent's side from
+// an editable file, parent.json in its data folder (the policy to sign, the request states), signs
+// each policy afresh with its own key, and writes the connection.json that setup installs. It
+// listens on 127.0.0.1 only.
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+public static class FamilyServer
+{
+    const string Sample = """
+        {
+          "policy": {
+            "schema_version": 1,
+            "timezone": "UTC",
+            "poll_seconds": 60,
+            "rules": [
+              { "app": "craftsman", "processes": ["craftsman"], "mode": "schedule", "start": "16:00", "end": "20:00", "days": [1, 2, 3, 4, 5, 6, 7] }
+            ],
+            "daily_budget": { "weekday_minutes": 60, "weekend_minutes": 120, "scope": "selected", "action": "stop" }
+          },
+          "requests": []
+        }
+        """;
+
+    public static WebApplication Start(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080");
+        var data = Path.GetFullPath(builder.Configuration["data"] ?? "family-data");
+        Directory.CreateDirectory(data);
+        var parent = Path.Combine(data, "parent.json");
+        if (!File.Exists(parent)) File.WriteAllText(parent, Sample);
+        // The key and the connection survive restarts, so an installed agent keeps trusting them.
+        var keyFile = Path.Combine(data, "signing-key.pem");
+        var key = RSA.Create(2048);
+        if (File.Exists(keyFile)) key.ImportFromPem(File.ReadAllText(keyFile));
+        else File.WriteAllText(keyFile, key.ExportPkcs8PrivateKeyPem());
+        var connectionFile = Path.Combine(data, "connection.json");
+        var connection = File.Exists(connectionFile) ? JsonNode.Parse(File.ReadAllText(connectionFile))!.AsObject()
+            : new JsonObject { ["schema_version"] = 1, ["device_id"] = 7, ["token"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)) };
+        var token = (string)connection["token"]!;
+
+        var app = builder.Build();
+        // Every call carries the connection's bearer token.
+        app.Use(async (context, next) =>
+        {
+            if (context.Request.Headers.Authorization != "Bearer " + token) { context.Response.StatusCode = 401; return; }
+            await next();
+        });
+        app.MapGet("/policy", () =>
+        {
+            var policy = JsonNode.Parse(File.ReadAllText(parent))!["policy"]!.AsObject();
+            policy["device_id"] = connection["device_id"]!.DeepClone();
+            policy["issued_at"] = DateTimeOffset.UtcNow;
+            var payload = Encoding.UTF8.GetBytes(policy.ToJsonString());
+            return Results.Json(new
+            {
+                payload = Convert.ToBase64String(payload),
+                signature = Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)),
+                algorithm = "RS256"
+            });
+        });
+        app.Start();
+        // The address is known only once listening (a port of 0 picks a free one).
+        connection["policy_url"] = app.Urls.First().TrimEnd('/') + "/policy";
+        connection["public_key"] = key.ExportSubjectPublicKeyInfoPem();
+        File.WriteAllText(connectionFile, connection.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        return app;
+    }
+}

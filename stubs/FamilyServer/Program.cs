@@ -1,0 +1,1 @@
+FamilyServer.Start(args).WaitForShutdown();
