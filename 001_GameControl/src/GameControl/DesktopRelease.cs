@@ -29,7 +29,7 @@ public sealed record DesktopRelease(string Version, string Url, string Sha256, l
             value.GetProperty("sha256").GetString()!, value.GetProperty("size").GetInt64());
         // The URL must match one fixed value exactly. The hash must be 64 hex characters, and the
         // size must be 1 to 400,000,000 bytes.
-        if (!System.Version.TryParse(release.Version, out _) || release.Url != "https://updates.example/downloads/Setup-preview.exe" ||
+        if (!System.Version.TryParse(release.Version, out _) || release.Url != "https://updates.example/downloads/desktop-setup-preview.exe" ||
             release.Sha256.Length != 64 || !release.Sha256.All(Uri.IsHexDigit) || release.Size is < 1 or > 400_000_000)
             throw new InvalidDataException("Invalid update information.");
         return release;
