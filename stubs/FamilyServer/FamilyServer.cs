@@ -67,6 +67,7 @@ public static class FamilyServer
         connection["policy_url"] = app.Urls.First().TrimEnd('/') + "/policy";
         connection["public_key"] = key.ExportSubjectPublicKeyInfoPem();
         File.WriteAllText(connectionFile, connection.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        UpdateServer.Start(app, data);
         return app;
     }
 }
