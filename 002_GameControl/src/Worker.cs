@@ -1,11 +1,17 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Management;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace GameControl;
 
 /// <summary>
-/// The agent's loop: keeps the family's policy in sync and writes, every second, the status that
-/// the tray and AutomaticUpdate read.
+/// The agent's loop: keeps the family's policy in sync, enforces it on the games it finds, counts
+/// the daily budget and usage, and writes, every second, the status that the tray and
+/// AutomaticUpdate read.
 /// </summary>
 public sealed class Worker : BackgroundService
 {
@@ -14,6 +20,20 @@ public sealed class Worker : BackgroundService
     readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
     // The last verified policy and when it was fetched, swapped whole so both loops see one pair.
     (Policy? Policy, DateTimeOffset? Sync) current;
+    string? subscription;
+    // Enforcement state, touched by the status loop alone; the history is shared with the report.
+    readonly ProcessScanSchedule schedule = new();
+    readonly GracefulShutdown shutdown = new();
+    readonly GameNotices notices = new();
+    readonly HistoryCheckpoint checkpoint = new();
+    DailyBudget budget = new();
+    UsageHistory history = new();
+    Policy? scanned;
+    // Game processes of the last scan by identity (pid and start time), and those it found new.
+    Dictionary<string, Game> games = [];
+    HashSet<string> fresh = [];
+
+    record Game(int Pid, long Start, string App);
 
     public Worker(ILogger<Worker> logger, string? root = null, string? status = null)
     {
@@ -24,6 +44,8 @@ public sealed class Worker : BackgroundService
     }
 
     string PolicyPath => Path.Combine(root, "policy.json");
+    string BudgetPath => Path.Combine(root, "budget.json");
+    string HistoryPath => Path.Combine(root, "usage.json");
 
     Connection? ReadConnection()
     {
@@ -44,6 +66,12 @@ public sealed class Worker : BackgroundService
         {
             logger.LogWarning("Stored policy refused ({Type}).", error.GetType().Name);
         }
+        // Counted time survives restarts; an unreadable file starts afresh.
+        try { budget = DailyBudget.Load(BudgetPath); history = UsageHistory.Load(HistoryPath); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
+        {
+            logger.LogWarning("Budget or usage state refused ({Type}).", error.GetType().Name);
+        }
         // Syncing runs beside the status loop, so a slow server never lets the status go stale.
         return Task.WhenAll(Poll(stop), Tick(stop));
     }
@@ -53,6 +81,7 @@ public sealed class Worker : BackgroundService
         while (!stop.IsCancellationRequested)
         {
             await Sync(stop);
+            await Report(stop);
             try { await Task.Delay(TimeSpan.FromSeconds(current.Policy?.PollSeconds ?? 60), stop); }
             catch (OperationCanceledException) { return; }
         }
@@ -84,6 +113,28 @@ public sealed class Worker : BackgroundService
         }
     }
 
+    // Reports the usage history with the account state; the answer tells the subscription state.
+    async Task Report(CancellationToken stop)
+    {
+        try
+        {
+            if (ReadConnection() is not { } connection) return;
+            JsonNode report;
+            lock (history) { history.DeviceId = connection.DeviceId; report = JsonSerializer.SerializeToNode(history.Report())!; }
+            report["account"] = InteractiveAccountSafety.Read();
+            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(connection.PolicyUrl), "usage")) { Content = JsonContent.Create(report) };
+            request.Headers.Authorization = new("Bearer", connection.Token);
+            using var response = await http.SendAsync(request, stop);
+            response.EnsureSuccessStatusCode();
+            subscription = (await response.Content.ReadFromJsonAsync<JsonObject>(stop))?["subscription_state"]?.GetValue<string>();
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException or InvalidOperationException or JsonException or FormatException or UriFormatException)
+        {
+            logger.LogWarning("Usage report failed ({Type}).", error.GetType().Name);
+        }
+    }
+
     async Task Tick(CancellationToken stop)
     {
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
@@ -106,11 +157,141 @@ public sealed class Worker : BackgroundService
 
     void WriteStatus(DateTimeOffset now)
     {
-        var (policy, sync) = current;
-        var snapshot = DisplayStatus.Create(PolicyEngine.Effective(policy, now), now, sync);
+        var snapshot = Enforce(now);
         // Temp file and move, so the tray never reads half a status.
         Directory.CreateDirectory(Path.GetDirectoryName(status)!);
         File.WriteAllText(status + ".tmp", JsonSerializer.Serialize(snapshot, PolicyEngine.Json));
         File.Move(status + ".tmp", status, true);
+    }
+
+    DisplayStatus Enforce(DateTimeOffset now)
+    {
+        var (stored, sync) = current;
+        var policy = PolicyEngine.Effective(stored, now);
+        if (policy is null) return DisplayStatus.Create(null, now, sync) with { SubscriptionState = subscription };
+        var zone = policy.Timezone;
+        var uptime = Environment.TickCount64 / 1000d;
+        var limit = policy.DailyBudget?.Minutes(now, zone);
+        var action = policy.DailyBudget?.Action ?? "stop";
+        var exhausted = budget.Exhaustion.BeganAt is not null;
+        // Near or past the budget's end every tick scans; a new policy scans at once.
+        if (ProcessScanSchedule.NeedsFastDiscovery(action, limit is { } cap ? budget.Remaining(cap) / 60 : null, exhausted) |
+            schedule.IsDue(uptime, !ReferenceEquals(stored, scanned)))
+            Scan();
+        scanned = stored;
+
+        Rule? RuleOf(string app) => PolicyEngine.RuleFor(policy, app);
+        bool Budgeted(string app) => PolicyEngine.UsesBudget(policy, RuleOf(app), now);
+        var day = TimeZoneInfo.ConvertTime(now, TimeZoneInfo.FindSystemTimeZoneById(zone)).ToString("yyyy-MM-dd");
+        budget.Tick(now, zone, uptime, games.Values.Any(g => Budgeted(g.App)));
+        int? remaining = limit is { } minutes ? budget.Remaining(minutes) : null;
+        int? used = limit is null ? null : (int)budget.UsedSeconds;
+        budget.Exhaustion.Update(day, remaining, action, now, uptime, games.Where(g => Budgeted(g.Value.App)).Select(g => g.Key));
+        // A game stop is tracked like an exhausted budget, keyed by the stop so a new one starts over.
+        var stop = policy.GameStop;
+        budget.ManualStop.Update(stop?.Id ?? "", stop?.Active(now) == true ? 0 : null, stop?.Action ?? "stop", now, uptime, games.Keys);
+        bool BudgetStops(string identity) => remaining == 0 &&
+            (action == "stop" || action == "finish" && budget.Exhaustion.ForceNow(identity) || action == "grace" && budget.Exhaustion.GraceExpired);
+
+        // Why a game must stop now, in the words of the tray's GameNoticeText; null lets it run.
+        string? Reason(string identity, string app)
+        {
+            var rule = RuleOf(app);
+            if (rule is not null && !PolicyEngine.IsAllowed(rule, now, zone)) return "outside_hours";
+            if (policy.Chores?.Blocks(now, zone) == true) return "chores";
+            if (stop?.Active(now) == true && (stop.Action == "stop" || stop.Action == "finish" && budget.ManualStop.ForceNow(identity) ||
+                stop.Action == "grace" && budget.ManualStop.GraceExpired)) return "paused";
+            // Extra time from a parent outlasts the budget.
+            if (!Budgeted(app) || PolicyEngine.HasExtraTime(rule, now) || !BudgetStops(identity)) return null;
+            return action == "grace" ? "budget_grace" : "budget";
+        }
+
+        var closing = new List<ClosingGame>();
+        var stopping = new HashSet<string>();
+        foreach (var (identity, game) in games)
+        {
+            if (Reason(identity, game.App) is not { } reason) continue;
+            stopping.Add(identity);
+            notices.Stopping(identity, game.App, reason, fresh.Contains(identity), now, used, limit);
+            // Chores are not among the closing games: the tray closes only what the rules disallow.
+            if (reason != "chores") closing.Add(new(game.App, game.Pid, game.Start));
+            // The game is asked to close first and ended once the grace has passed.
+            if (shutdown.ShouldForce(game.Pid, game.Start, Environment.TickCount64)) End(game);
+        }
+        shutdown.RetainOnly([.. games.Where(g => stopping.Contains(g.Key)).Select(g => (g.Value.Pid, g.Value.Start))]);
+        notices.RetainStopping(stopping);
+        notices.Observe(games.ToDictionary(g => g.Key, g => g.Value.App), now, action == "finish" && remaining == 0, used, limit, budget.Exhaustion.Continuing);
+
+        PlayedGame[] played;
+        lock (history)
+        {
+            history.Tick(now, zone, uptime, games.Values.Select(g => g.App).Distinct());
+            checkpoint.SaveWhenDue(uptime, () => history.Save(HistoryPath));
+            played = [.. history.Counters.Where(c => c.Day == day && !c.App.StartsWith("__")).Select(c => new PlayedGame(c.App, (int)c.Seconds))];
+        }
+        Directory.CreateDirectory(root);
+        budget.Save(BudgetPath);
+
+        var status = DisplayStatus.Create(policy, now, sync);
+        return status with
+        {
+            Rules = [.. status.Rules.Select(r => r with { BudgetBlocked = remaining == 0 && PolicyEngine.UsesBudget(policy, r.AsRule(), now) && BudgetStops("") })],
+            ClosingGames = [.. closing],
+            RunningGames = [.. games.Values.Select(g => g.App).Distinct().Select(app => new RunningGame(app, Budgeted(app), PolicyEngine.HasExtraTime(RuleOf(app), now)))],
+            BudgetRemainingSeconds = remaining,
+            BudgetUsedSeconds = used,
+            BudgetLimitMinutes = limit,
+            BudgetScope = policy.DailyBudget?.Scope,
+            BudgetAction = policy.DailyBudget?.Action,
+            BudgetExhaustedAt = limit is null ? null : budget.Exhaustion.BeganAt,
+            BudgetGraceEndsAt = limit is null ? null : budget.Exhaustion.Deadline,
+            BudgetReceiptScope = policy.DailyBudget is { } limits ? $"{policy.DeviceId}:{limits.Scope}" : null,
+            PlayedToday = played,
+            Notices = notices.Snapshot(),
+            SubscriptionState = subscription,
+            // The heads-up stands from ten seconds before a stop that ends games until it is over.
+            GameStop = stop is not null && stop.Action != "notify" && now >= stop.StartsAt.AddSeconds(-10) && now < stop.EndsAt ? stop : null
+        };
+    }
+
+    // Finds the running catalog games; a process is told apart by its pid and start time.
+    void Scan()
+    {
+        var found = new Dictionary<string, Game>();
+        foreach (var process in Process.GetProcesses())
+            using (process)
+                try
+                {
+                    var name = process.ProcessName;
+                    // The runtime check reads the executable's file name, and the command line only
+                    // for a dotnet host.
+                    if (GameCatalog.MatchingProcesses([name]).FirstOrDefault(g =>
+                            GameCatalog.IsGameRuntime(g.Key, name + ".exe", name.Equals("dotnet", StringComparison.OrdinalIgnoreCase) ? CommandLine(process.Id) : "")) is not { } game) continue;
+                    var start = process.StartTime.ToUniversalTime().Ticks;
+                    found[$"{process.Id}:{start}"] = new(process.Id, start, game.Key);
+                }
+                catch (Exception error) when (error is InvalidOperationException or Win32Exception or NotSupportedException) { }
+        fresh = [.. found.Keys.Where(key => !games.ContainsKey(key))];
+        games = found;
+    }
+
+    static string CommandLine(int pid)
+    {
+        try
+        {
+            using var process = new ManagementObject("Win32_Process.Handle='" + pid + "'");
+            return process["CommandLine"] as string ?? "";
+        }
+        catch (Exception error) when (error is ManagementException or PlatformNotSupportedException or System.Runtime.InteropServices.COMException) { return ""; }
+    }
+
+    static void End(Game game)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(game.Pid);
+            if (process.StartTime.ToUniversalTime().Ticks == game.Start) process.Kill();
+        }
+        catch (Exception error) when (error is ArgumentException or InvalidOperationException or Win32Exception or NotSupportedException) { }
     }
 }

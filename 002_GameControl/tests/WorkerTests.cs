@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -12,7 +13,25 @@ public sealed class WorkerTests : IDisposable
     string Family => Path.Combine(dir, "family");
     string Root => Path.Combine(dir, "agent");
 
-    public void Dispose() => Directory.Delete(dir, true);
+    readonly List<Process> started = [];
+
+    public void Dispose()
+    {
+        foreach (var process in started) { if (!process.HasExited) process.Kill(); process.Dispose(); }
+        Directory.Delete(dir, true);
+    }
+
+    // A stand-in game: a copy of sleep named like the catalog's craftsman.
+    Process Game()
+    {
+        var path = Path.Combine(dir, "craftsman");
+        if (!File.Exists(path)) File.Copy("/bin/sleep", path);
+        var process = Process.Start(path, "300");
+        started.Add(process);
+        return process;
+    }
+
+    static string Today => DateTimeOffset.UtcNow.ToString("yyyy-MM-dd");
 
     WebApplication Server() => FamilyServer.Start(["--data", Family, "--urls", "http://127.0.0.1:0"]);
 
@@ -32,13 +51,14 @@ public sealed class WorkerTests : IDisposable
     }
 
     // Runs the worker until its status file satisfies the condition.
-    async Task<DisplayStatus> Run(Func<DisplayStatus, bool> until)
+    async Task<DisplayStatus> Run(Func<DisplayStatus, bool> until, int seconds = 10)
     {
+        File.Delete(Path.Combine(dir, "status.json"));
         var worker = new Worker(NullLogger<Worker>.Instance, Root, Path.Combine(dir, "status.json"));
         await worker.StartAsync(default);
         try
         {
-            for (var attempt = 0; attempt < 100; attempt++)
+            for (var attempt = 0; attempt < seconds * 10; attempt++)
             {
                 await Task.Delay(100);
                 try
@@ -108,5 +128,92 @@ public sealed class WorkerTests : IDisposable
             var started = DateTimeOffset.UtcNow;
             Assert.Equal("schedule", (await Run(s => s.UpdatedAt > started.AddSeconds(2))).Rules.Single().Mode);
         }
+    }
+
+    [Fact]
+    public async Task EndsAGameItsRuleBlocksAfterTheGrace()
+    {
+        await using var server = Server();
+        EditParent(parent => parent["policy"]!["rules"]![0]!["mode"] = "blocked");
+        Install();
+        var game = Game();
+        // Listed for the tray to close at once, and ended 30 seconds later.
+        var listed = false;
+        var status = await Run(s => (listed |= s.ClosingGames?.Any(c => c.ProcessId == game.Id && c.App == "craftsman") == true) && game.HasExited, 40);
+        Assert.True(listed);
+        Assert.Contains(status.Notices!, n => n.App == "craftsman" && n.Reason == "outside_hours" && n.Outcome == "blocked");
+    }
+
+    [Fact]
+    public async Task CountsBudgetedPlayThroughARestartAndReportsIt()
+    {
+        await using var server = Server();
+        EditParent(parent => parent["policy"]!["rules"]![0]!["mode"] = "allowed");
+        Install();
+        Game();
+        var first = await Run(s => s.PlayedToday?.Any(p => p.App == "craftsman" && p.Seconds >= 16) == true, 30);
+        Assert.Contains(new RunningGame("craftsman", true), first.RunningGames!);
+        Assert.True(first.BudgetUsedSeconds >= 15);
+        Assert.InRange(first.BudgetLimitMinutes!.Value * 60 - first.BudgetUsedSeconds!.Value - first.BudgetRemainingSeconds!.Value, 0, 1);
+
+        // Counted time survives the restart, and the report carries the saved usage to the server.
+        var usage = Path.Combine(Family, "usage.json");
+        var second = await Run(s => s.SubscriptionState is not null && File.ReadAllText(usage).Contains("craftsman"));
+        Assert.True(second.BudgetUsedSeconds >= first.BudgetUsedSeconds);
+        Assert.Contains(JsonNode.Parse(File.ReadAllText(usage))!["usage"]!.AsArray(), u => (string)u!["app"]! == "craftsman" && (int)u["seconds"]! >= 14);
+        Assert.Equal("unpaid", second.SubscriptionState);
+    }
+
+    [Fact]
+    public async Task StopsForEachReasonAsItsActionSays()
+    {
+        await using var server = Server();
+        Install();
+        var running = Game();
+        // Each case runs an agent on a spent budget of 15 minutes until it has the case's policy and
+        // has scanned the game.
+        async Task<DisplayStatus> Spent(string action, string? exhaustion = "{}", Action<JsonNode>? edit = null)
+        {
+            EditParent(parent =>
+            {
+                parent["policy"]!["rules"]![0]!["mode"] = "allowed";
+                parent["policy"]!["daily_budget"] = JsonNode.Parse($$"""{"weekday_minutes": 15, "weekend_minutes": 15, "scope": "selected", "action": "{{action}}"}""");
+                edit?.Invoke(parent["policy"]!);
+            });
+            // The last case's policy is not kept, so nothing is enforced before this one arrives.
+            File.Delete(Path.Combine(Root, "policy.json"));
+            if (exhaustion is not null) File.WriteAllText(Path.Combine(Root, "budget.json"), $$"""{"Day": "{{Today}}", "UsedSeconds": 900, "Exhaustion": {{exhaustion}}}""");
+            return await Run(s => s.BudgetAction == action && s.RunningGames?.Length > 0 && s.BudgetRemainingSeconds == 0);
+        }
+        string[] Stopped(DisplayStatus s) => [.. s.Notices!.Select(n => n.Reason)];
+
+        var notify = await Spent("notify");
+        Assert.Empty(Stopped(notify));
+        Assert.NotNull(notify.BudgetExhaustedAt);
+        var stop = await Spent("stop");
+        Assert.Equal(["budget"], Stopped(stop));
+        Assert.Equal([running.Id], stop.ClosingGames!.Select(c => c.ProcessId));
+        // Grace ends ten minutes after the budget ran out.
+        Assert.Empty(Stopped(await Spent("grace")));
+        var began = DateTimeOffset.UtcNow.AddMinutes(-11).ToString("O");
+        Assert.Equal(["budget_grace"], Stopped(await Spent("grace", $$"""{"BeganAt": "{{began}}", "LatestAt": "{{began}}", "Day": "{{Today}}", "Action": "grace"}""")));
+        // Finish lets the game that was running play on, but not one started later.
+        var finish = await Spent("finish");
+        Assert.Empty(finish.ClosingGames!);
+        Assert.True(finish.Rules.Single().BudgetBlocked);
+        var later = Game();
+        Assert.Equal([later.Id], (await Spent("finish", null)).ClosingGames!.Select(c => c.ProcessId));
+
+        // Unticked chores and an active game stop stop every game, whatever the budget says.
+        Assert.Equal(["chores"], Stopped(await Spent("notify", edit: policy => policy["chores"] = JsonNode.Parse($$"""
+            {"revision": 1, "completed_day": "{{Today}}", "completed_ids": [], "tasks": [{"id": "{{Guid.NewGuid()}}", "day": {{((int)DateTime.UtcNow.DayOfWeek + 6) % 7 + 1}}, "label": "Homework"}]}
+            """))).Distinct());
+        Assert.Equal(["paused"], Stopped(await Spent("notify", edit: policy =>
+        {
+            policy.AsObject().Remove("chores");
+            policy["game_stop"] = JsonNode.Parse($$"""
+                {"id": "{{Guid.NewGuid()}}", "action": "stop", "starts_at": "{{DateTimeOffset.UtcNow.AddMinutes(-1):O}}", "ends_at": "{{DateTimeOffset.UtcNow.AddHours(1):O}}"}
+                """);
+        })).Distinct());
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the family server, which this machine cannot reach. It plays the parent's side from
 // an editable file, parent.json in its data folder (the policy to sign, the request states), signs
-// each policy afresh with its own key, and writes the connection.json that setup installs. It
-// listens on 127.0.0.1 only.
+// each policy afresh with its own key, keeps the last usage report in usage.json, and writes the
+// connection.json that setup installs. It listens on 127.0.0.1 only.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -61,6 +61,13 @@ public static class FamilyServer
                 signature = Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)),
                 algorithm = "RS256"
             });
+        });
+        // The last usage report is kept as sent; billing is not played here, so the answer is always
+        // the unpaid state.
+        app.MapPost("/usage", async (HttpRequest request) =>
+        {
+            File.WriteAllText(Path.Combine(data, "usage.json"), (await JsonNode.ParseAsync(request.Body))!.ToJsonString());
+            return Results.Json(new { subscription_state = "unpaid" });
         });
         app.Start();
         // The address is known only once listening (a port of 0 picks a free one).
