@@ -21,6 +21,7 @@ public sealed class Worker : BackgroundService
     // The last verified policy and when it was fetched, swapped whole so both loops see one pair.
     (Policy? Policy, DateTimeOffset? Sync) current;
     string? subscription;
+    DisplayRequest[]? requests;
     // Enforcement state, touched by the status loop alone; the history is shared with the report.
     readonly ProcessScanSchedule schedule = new();
     readonly GracefulShutdown shutdown = new();
@@ -72,8 +73,9 @@ public sealed class Worker : BackgroundService
         {
             logger.LogWarning("Budget or usage state refused ({Type}).", error.GetType().Name);
         }
-        // Syncing runs beside the status loop, so a slow server never lets the status go stale.
-        return Task.WhenAll(Poll(stop), Tick(stop));
+        // Syncing and the request pipe run beside the status loop, so a slow server never lets the
+        // status go stale.
+        return Task.WhenAll(Poll(stop), Tick(stop), RequestPipe.Serve(Submit, stop));
     }
 
     async Task Poll(CancellationToken stop)
@@ -82,6 +84,7 @@ public sealed class Worker : BackgroundService
         {
             await Sync(stop);
             await Report(stop);
+            await ReadRequests(stop);
             try { await Task.Delay(TimeSpan.FromSeconds(current.Policy?.PollSeconds ?? 60), stop); }
             catch (OperationCanceledException) { return; }
         }
@@ -135,6 +138,44 @@ public sealed class Worker : BackgroundService
         }
     }
 
+    // Hands a child's request or chore to the family server: accepted is "sent" ("saved" for a
+    // chore), refused is "rejected", and any other outcome reads as offline in the tray.
+    async Task<string> Submit(TimeRequest request, CancellationToken stop)
+    {
+        try
+        {
+            if (ReadConnection() is not { } connection) return "offline";
+            using var message = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(connection.PolicyUrl), "requests")) { Content = JsonContent.Create(request, options: PolicyEngine.Json) };
+            message.Headers.Authorization = new("Bearer", connection.Token);
+            using var response = await http.SendAsync(message, stop);
+            if (response.IsSuccessStatusCode) return request.App == "chores" ? "saved" : "sent";
+            return (int)response.StatusCode is >= 400 and < 500 ? "rejected" : "offline";
+        }
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException or JsonException or UriFormatException)
+        {
+            return "offline";
+        }
+    }
+
+    // The states of the child's requests, shown by the tray.
+    async Task ReadRequests(CancellationToken stop)
+    {
+        try
+        {
+            if (ReadConnection() is not { } connection) return;
+            using var message = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(connection.PolicyUrl), "requests"));
+            message.Headers.Authorization = new("Bearer", connection.Token);
+            using var response = await http.SendAsync(message, stop);
+            response.EnsureSuccessStatusCode();
+            requests = (await response.Content.ReadFromJsonAsync<RequestStatus>(PolicyEngine.Json, stop))?.Requests;
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException or JsonException or UriFormatException)
+        {
+            logger.LogWarning("Request states not read ({Type}).", error.GetType().Name);
+        }
+    }
+
     async Task Tick(CancellationToken stop)
     {
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
@@ -168,7 +209,7 @@ public sealed class Worker : BackgroundService
     {
         var (stored, sync) = current;
         var policy = PolicyEngine.Effective(stored, now);
-        if (policy is null) return DisplayStatus.Create(null, now, sync) with { SubscriptionState = subscription };
+        if (policy is null) return DisplayStatus.Create(null, now, sync, requests) with { SubscriptionState = subscription };
         var zone = policy.Timezone;
         var uptime = Environment.TickCount64 / 1000d;
         var limit = policy.DailyBudget?.Minutes(now, zone);
@@ -232,7 +273,7 @@ public sealed class Worker : BackgroundService
         Directory.CreateDirectory(root);
         budget.Save(BudgetPath);
 
-        var status = DisplayStatus.Create(policy, now, sync);
+        var status = DisplayStatus.Create(policy, now, sync, requests);
         return status with
         {
             Rules = [.. status.Rules.Select(r => r with { BudgetBlocked = remaining == 0 && PolicyEngine.UsesBudget(policy, r.AsRule(), now) && BudgetStops("") })],

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -50,26 +51,31 @@ public sealed class WorkerTests : IDisposable
         File.WriteAllText(path, parent.ToJsonString());
     }
 
-    // Runs the worker until its status file satisfies the condition.
+    Worker Agent() => new(NullLogger<Worker>.Instance, Root, Path.Combine(dir, "status.json"));
+
+    // Waits until the status file satisfies the condition.
+    async Task<DisplayStatus> Until(Func<DisplayStatus, bool> until, int seconds = 10)
+    {
+        for (var attempt = 0; attempt < seconds * 10; attempt++)
+        {
+            await Task.Delay(100);
+            try
+            {
+                var status = JsonSerializer.Deserialize<DisplayStatus>(File.ReadAllText(Path.Combine(dir, "status.json")), PolicyEngine.Json)!;
+                if (until(status)) return status;
+            }
+            catch (IOException) { }
+        }
+        throw new TimeoutException();
+    }
+
+    // Runs a new worker until its status file satisfies the condition.
     async Task<DisplayStatus> Run(Func<DisplayStatus, bool> until, int seconds = 10)
     {
         File.Delete(Path.Combine(dir, "status.json"));
-        var worker = new Worker(NullLogger<Worker>.Instance, Root, Path.Combine(dir, "status.json"));
+        var worker = Agent();
         await worker.StartAsync(default);
-        try
-        {
-            for (var attempt = 0; attempt < seconds * 10; attempt++)
-            {
-                await Task.Delay(100);
-                try
-                {
-                    var status = JsonSerializer.Deserialize<DisplayStatus>(File.ReadAllText(Path.Combine(dir, "status.json")), PolicyEngine.Json)!;
-                    if (until(status)) return status;
-                }
-                catch (IOException) { }
-            }
-            throw new TimeoutException();
-        }
+        try { return await Until(until, seconds); }
         finally { await worker.StopAsync(default); }
     }
 
@@ -215,5 +221,54 @@ public sealed class WorkerTests : IDisposable
                 {"id": "{{Guid.NewGuid()}}", "action": "stop", "starts_at": "{{DateTimeOffset.UtcNow.AddMinutes(-1):O}}", "ends_at": "{{DateTimeOffset.UtcNow.AddHours(1):O}}"}
                 """);
         })).Distinct());
+    }
+
+    // What the tray does: one line of JSON on the pipe, one reply line back.
+    static async Task<string?> Send(string line)
+    {
+        // Spaced as a child's clicks are: a Unix socket takes a connection even while the agent
+        // is between pipe instances, where a busy Windows pipe would make the client wait.
+        await Task.Delay(300);
+        using var pipe = new NamedPipeClientStream(".", RequestPipe.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(5000);
+        using var reader = new StreamReader(pipe, leaveOpen: true);
+        await pipe.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"));
+        return await reader.ReadLineAsync();
+    }
+
+    [Fact]
+    public async Task TakesRequestsAndChoresThroughThePipe()
+    {
+        var server = Server();
+        var task = Guid.NewGuid().ToString();
+        EditParent(parent => parent["policy"]!["chores"] = JsonNode.Parse($$"""
+            {"revision": 1, "completed_day": "2026-01-01", "completed_ids": [], "tasks": [{"id": "{{task}}", "day": 1, "label": "Homework"}]}
+            """));
+        Install();
+        string Chore(int revision) => $$"""{"app": "chores", "option": "done", "reason": "", "task_id": "{{task}}", "day": "{{Today}}", "revision": {{revision}}}""";
+        var worker = Agent();
+        await worker.StartAsync(default);
+        try
+        {
+            await Until(s => s.HasPolicy);
+            Assert.Equal("invalid", await Send("""{"app": "minecraft", "option": "45", "reason": "friends"}"""));
+            Assert.Equal("sent", await Send("""{"app": "minecraft", "option": "30", "reason": "friends", "message": "One more round"}"""));
+            Assert.Equal("wait", await Send("""{"app": "daily_budget", "option": "15", "reason": "other"}"""));
+            // Chores wait for no one; a tick against a revision the server has moved past is refused.
+            Assert.Equal("saved", await Send(Chore(1)));
+            Assert.Equal("rejected", await Send(Chore(1)));
+            await server.DisposeAsync();
+            Assert.Equal("offline", await Send(Chore(2)));
+        }
+        finally { await worker.StopAsync(default); }
+
+        // The stored request and the ticked chore reach the status from the server's next answers.
+        await using (Server())
+        {
+            Install();
+            var status = await Run(s => s.Requests?.Length > 0 && s.Chores?.Revision == 2);
+            Assert.Equal(new DisplayRequest("minecraft", "pending", "30"), status.Requests!.Single());
+            Assert.Equal([task], status.Chores!.CompletedIds);
+        }
     }
 }

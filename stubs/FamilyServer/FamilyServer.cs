@@ -1,7 +1,8 @@
 // Stand-in for the family server, which this machine cannot reach. It plays the parent's side from
 // an editable file, parent.json in its data folder (the policy to sign, the request states), signs
-// each policy afresh with its own key, keeps the last usage report in usage.json, and writes the
-// connection.json that setup installs. It listens on 127.0.0.1 only.
+// each policy afresh with its own key, takes the child's requests and chore ticks into that file,
+// keeps the last usage report in usage.json, and writes the connection.json that setup installs. It
+// listens on 127.0.0.1 only.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -62,6 +63,40 @@ public static class FamilyServer
                 algorithm = "RS256"
             });
         });
+        // A time request waits in the parent's file, where the parent sets its status; a chore tick
+        // is applied to the policy's checklist at once, against the revision the child saw.
+        app.MapPost("/requests", async (HttpRequest http) =>
+        {
+            var request = (await JsonNode.ParseAsync(http.Body))!;
+            var state = JsonNode.Parse(File.ReadAllText(parent))!;
+            if ((string?)request["app"] == "chores")
+            {
+                var chores = state["policy"]!["chores"];
+                var id = (string)request["task_id"]!;
+                if (chores is null || (long)chores["revision"]! != (long)request["revision"]! ||
+                    !chores["tasks"]!.AsArray().Any(task => (string)task!["id"]! == id)) return Results.Conflict();
+                // Ticks of an earlier day no longer count.
+                var done = (string)chores["completed_day"]! == (string)request["day"]! ? chores["completed_ids"]!.AsArray().Select(x => (string)x!).ToList() : [];
+                done.Remove(id);
+                if ((string?)request["option"] == "done") done.Add(id);
+                chores["completed_day"] = (string)request["day"]!;
+                chores["completed_ids"] = new JsonArray([.. done.Select(x => JsonValue.Create(x))]);
+                chores["revision"] = (long)chores["revision"]! + 1;
+            }
+            else
+            {
+                request["status"] = "pending";
+                request["at"] = DateTimeOffset.UtcNow;
+                state["requests"]!.AsArray().Add(request);
+            }
+            File.WriteAllText(parent, state.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            return Results.Ok();
+        });
+        app.MapGet("/requests", () => Results.Json(new
+        {
+            requests = JsonNode.Parse(File.ReadAllText(parent))!["requests"]!.AsArray()
+                .Select(r => new { app = (string)r!["app"]!, status = (string)r["status"]!, option = (string)r["option"]! })
+        }));
         // The last usage report is kept as sent; billing is not played here, so the answer is always
         // the unpaid state.
         app.MapPost("/usage", async (HttpRequest request) =>

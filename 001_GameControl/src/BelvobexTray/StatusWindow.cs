@@ -284,16 +284,17 @@ internal sealed partial class StatusWindow : Form
             using var reader = new StreamReader(pipe, System.Text.Encoding.UTF8, false, 1024, true);
             // Local midnight is the administrator's clock, not UTC's.
             var day = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById(timezone)).ToString("yyyy-MM-dd");
-            // The chore change reuses the time-request message shape: the chore id travels in
-            // Choice, the day in Reason, and the list revision the child saw in Expected.
+            // The chore change reuses the time-request message shape: the app is "chores", the
+            // reason empty, and the chore id, the day and the list revision the child saw travel in
+            // their own members.
             await writer.WriteLineAsync(JsonSerializer.Serialize(new
             {
-                Action = "chores",
-                Mode = done ? "done" : "undo",
-                App = "",
-                Choice = id,
-                Reason = day,
-                Expected = list.Revision
+                App = "chores",
+                Option = done ? "done" : "undo",
+                Reason = "",
+                TaskId = id,
+                Day = day,
+                Revision = list.Revision
             }, PolicyEngine.Json));
             // Any reply other than exactly "saved", including none at all, is reported as not
             // saved.
@@ -362,10 +363,10 @@ internal sealed partial class StatusWindow : Form
             var request = JsonSerializer.Serialize(new
             {
                 App = app,
-                Minutes = (new[] { "15", "30", "60", "today" })[option.SelectedIndex],
+                Option = (new[] { "15", "30", "60", "today" })[option.SelectedIndex],
                 Reason = (new[] { "finish_round", "friends", "homework_done", "other" })[reason.SelectedIndex],
                 Message = message.Text.Trim()
-            });
+            }, PolicyEngine.Json);
             await pipe.WriteAsync(System.Text.Encoding.UTF8.GetBytes(request + "\n"), deadline.Token);
             // Helper results are short fixed words: a malformed or malicious
             // peer must not make us allocate unbounded memory or block.
