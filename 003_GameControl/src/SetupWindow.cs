@@ -113,7 +113,7 @@ static class Program
         {
             try{owned=mutex.WaitOne(0);}
             catch(AbandonedMutexException){owned=true;}
-            if(!owned)
+            if(!owned||!MachineLock())
             {
              // Only interactive starts show a message; command-line modes just return the code.
              if(args.Length==0||args.Contains("--update-ui"))
@@ -129,12 +129,21 @@ static class Program
         finally{if(owned)mutex.ReleaseMutex();}
     }
 
+    static FileStream? machineLock;
+    // Mono shares a named mutex only within one process, so there a lock on a file, held while
+    // this process lives, keeps a second setup out too.
+    static bool MachineLock(){
+     if(Type.GetType("Mono.Runtime") is null)return true;
+     try{machineLock=new FileStream(Path.Combine(Path.GetTempPath(),"Belvobex.Setup.lock"),FileMode.OpenOrCreate);machineLock.Lock(0,0);return true;}
+     catch(IOException){return false;}}
+
     static int Run(string[] args)
     {
         // Each command-line mode needs an exact argument count; anything else falls through to the
         // window.
+        // The setup's own file is its assembly's: under Mono Environment.ProcessPath names mono.
         if(args.Length==1&&args[0]=="--install-bundled")try{
-         Setup.InstallJson(InstallerBundle.Read(Environment.ProcessPath!)??throw new InvalidDataException("Missing connection."));
+         Setup.InstallJson(InstallerBundle.Read(typeof(Program).Assembly.Location)??throw new InvalidDataException("Missing connection."));
          return 0;}
         catch(Exception e){Console.Error.WriteLine(e.Message);return 1;}
         if(args.Length==1&&args[0]=="--upgrade")
