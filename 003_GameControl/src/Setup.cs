@@ -27,7 +27,8 @@ sealed class Setup : Form
         BackColor = Color.FromArgb(250, 249, 245);
         ForeColor = Color.FromArgb(24, 61, 52);
         Font = new Font("Segoe UI", 10);
-        var panel = new ContentWindow(this).Content;
+        var layout = new ContentWindow(this);
+        var panel = layout.Content;
         var button = new BrandButton { Text = updateUi ? "Update" : "Install", Height = 44, Tag = "full-width" };
         var outcome = new Label { AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
         panel.Controls.Add(new Label { Text = updateUi ? "Update Belvobex" : "Install Belvobex", AutoSize = true, Font = new Font(Font.FontFamily, 20, FontStyle.Bold), Margin = new Padding(0, 0, 0, 8) });
@@ -56,6 +57,8 @@ sealed class Setup : Form
                 outcome.Text = updateUi ? "Belvobex is up to date." : "Belvobex is installed and running.";
             }
             catch (Exception e) { outcome.Text = e.Message; button.Enabled = true; }
+            // The outcome may take more lines than the window has room for.
+            layout.Fit();
         };
     }
 
