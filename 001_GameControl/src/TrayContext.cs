@@ -56,6 +56,7 @@ internal sealed class TrayContext : ApplicationContext
             if (NotificationConsent.Enabled) tray.ShowBalloonTip(10000, "Belvobex", message, ToolTipIcon.Info);
         };
         created.TimeWarning += app => { if (NotificationConsent.Enabled) ShowTimeWarning(tray, app); };
+        created.GameClosing += app => { if (NotificationConsent.Enabled) ShowGameClosing(tray, app); };
         // A user close only hides the window, so the tray can show it again without rebuilding it.
         created.FormClosing += (_, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; created.Hide(); } };
         created.LanguageChanged += () =>
@@ -80,6 +81,10 @@ internal sealed class TrayContext : ApplicationContext
     internal static void ShowTimeWarning(NotifyIcon icon, string app) =>
         icon.ShowBalloonTip(10000, "Belvobex · " + GameCatalog.Name(app),
             L("5 minutes or less left. Save your game before time runs out."), ToolTipIcon.Info);
+
+    internal static void ShowGameClosing(NotifyIcon icon, string app) =>
+        icon.ShowBalloonTip(10000, "Belvobex · " + GameCatalog.Name(app),
+            L("Game time is over. Closing the game."), ToolTipIcon.Info);
 
     void Show() { window.RefreshStatus(); window.Show(); window.ScrollToSummary(); window.WindowState = FormWindowState.Normal; window.Activate(); }
 
