@@ -247,6 +247,10 @@ public sealed class Worker : BackgroundService
             return action == "grace" ? "budget_grace" : "budget";
         }
 
+        // A game gone since the last tick while it was being stopped is told as closed, before the
+        // stops still pending are pruned; the games let finish are passed as a copy, since the
+        // exhaustion prunes its own set of them.
+        notices.Observe(games.ToDictionary(g => g.Key, g => g.Value.App), now, action == "finish" && remaining == 0, used, limit, [.. budget.Exhaustion.Continuing]);
         var closing = new List<ClosingGame>();
         var stopping = new HashSet<string>();
         foreach (var (identity, game) in games)
@@ -261,7 +265,6 @@ public sealed class Worker : BackgroundService
         }
         shutdown.RetainOnly([.. games.Where(g => stopping.Contains(g.Key)).Select(g => (g.Value.Pid, g.Value.Start))]);
         notices.RetainStopping(stopping);
-        notices.Observe(games.ToDictionary(g => g.Key, g => g.Value.App), now, action == "finish" && remaining == 0, used, limit, budget.Exhaustion.Continuing);
 
         PlayedGame[] played;
         lock (history)

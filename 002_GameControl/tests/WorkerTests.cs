@@ -208,7 +208,21 @@ public sealed class WorkerTests : IDisposable
         Assert.Empty(finish.ClosingGames!);
         Assert.True(finish.Rules.Single().BudgetBlocked);
         var later = Game();
-        Assert.Equal([later.Id], (await Spent("finish", null)).ClosingGames!.Select(c => c.ProcessId));
+        File.Delete(Path.Combine(dir, "status.json"));
+        var worker = Agent();
+        await worker.StartAsync(default);
+        try
+        {
+            Assert.Equal([later.Id], (await Until(s => s.ClosingGames?.Length > 0)).ClosingGames!.Select(c => c.ProcessId));
+            // The stopped game's end is told as closed, the end of the one let finish as finished.
+            later.Kill();
+            running.Kill();
+            var ended = await Until(s => s.RunningGames?.Length == 0);
+            Assert.Contains(ended.Notices!, n => n.Reason == "budget" && n.Outcome == "closed");
+            Assert.Contains(ended.Notices!, n => n.Reason == "budget" && n.Outcome == "finished");
+        }
+        finally { await worker.StopAsync(default); }
+        Game();
 
         // Unticked chores and an active game stop stop every game, whatever the budget says.
         Assert.Equal(["chores"], Stopped(await Spent("notify", edit: policy => policy["chores"] = JsonNode.Parse($$"""
