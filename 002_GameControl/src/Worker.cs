@@ -68,7 +68,7 @@ public sealed class Worker : BackgroundService
             logger.LogWarning("Stored policy refused ({Type}).", error.GetType().Name);
         }
         // Counted time survives restarts; an unreadable file starts afresh.
-        try { budget = DailyBudget.Load(BudgetPath); history = UsageHistory.Load(HistoryPath); }
+        try { Directory.CreateDirectory(root); budget = DailyBudget.Load(BudgetPath); history = UsageHistory.Load(HistoryPath); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException or JsonException)
         {
             logger.LogWarning("Budget or usage state refused ({Type}).", error.GetType().Name);
@@ -82,28 +82,44 @@ public sealed class Worker : BackgroundService
     {
         while (!stop.IsCancellationRequested)
         {
-            await Sync(stop);
-            await Report(stop);
-            await ReadRequests(stop);
+            // Each poll reads the connection once: setup may install it while the agent runs.
+            Connection? connection = null;
+            try { connection = ReadConnection(); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
+            {
+                logger.LogWarning("Connection not read ({Type}).", error.GetType().Name);
+            }
+            if (connection is not null)
+            {
+                await Sync(connection, stop);
+                await Report(connection, stop);
+                await ReadRequests(connection, stop);
+            }
             try { await Task.Delay(TimeSpan.FromSeconds(current.Policy?.PollSeconds ?? 60), stop); }
             catch (OperationCanceledException) { return; }
         }
     }
 
-    async Task Sync(CancellationToken stop)
+    // Every call to the family server carries the connection's bearer token; the other routes
+    // resolve against the policy address.
+    async Task<HttpResponseMessage> Call(Connection connection, HttpMethod method, string? route, CancellationToken stop, HttpContent? content = null)
+    {
+        var address = new Uri(connection.PolicyUrl);
+        using var request = new HttpRequestMessage(method, route is null ? address : new Uri(address, route)) { Content = content };
+        request.Headers.Authorization = new("Bearer", connection.Token);
+        return await http.SendAsync(request, stop);
+    }
+
+    async Task Sync(Connection connection, CancellationToken stop)
     {
         try
         {
-            if (ReadConnection() is not { } connection) return;
-            using var request = new HttpRequestMessage(HttpMethod.Get, connection.PolicyUrl);
-            request.Headers.Authorization = new("Bearer", connection.Token);
-            using var response = await http.SendAsync(request, stop);
+            using var response = await Call(connection, HttpMethod.Get, null, stop);
             response.EnsureSuccessStatusCode();
             var envelope = await response.Content.ReadAsStringAsync(stop);
             // A policy older than the one in force is refused, so a replayed answer cannot roll
             // the rules back.
             var policy = PolicyEngine.Verify(envelope, connection, current.Policy?.IssuedAt);
-            Directory.CreateDirectory(root);
             File.WriteAllText(PolicyPath + ".tmp", envelope);
             File.Move(PolicyPath + ".tmp", PolicyPath, true);
             current = (policy, DateTimeOffset.UtcNow);
@@ -117,17 +133,14 @@ public sealed class Worker : BackgroundService
     }
 
     // Reports the usage history with the account state; the answer tells the subscription state.
-    async Task Report(CancellationToken stop)
+    async Task Report(Connection connection, CancellationToken stop)
     {
         try
         {
-            if (ReadConnection() is not { } connection) return;
             JsonNode report;
             lock (history) { history.DeviceId = connection.DeviceId; report = JsonSerializer.SerializeToNode(history.Report())!; }
             report["account"] = InteractiveAccountSafety.Read();
-            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(connection.PolicyUrl), "usage")) { Content = JsonContent.Create(report) };
-            request.Headers.Authorization = new("Bearer", connection.Token);
-            using var response = await http.SendAsync(request, stop);
+            using var response = await Call(connection, HttpMethod.Post, "usage", stop, JsonContent.Create(report));
             response.EnsureSuccessStatusCode();
             subscription = (await response.Content.ReadFromJsonAsync<JsonObject>(stop))?["subscription_state"]?.GetValue<string>();
         }
@@ -145,9 +158,7 @@ public sealed class Worker : BackgroundService
         try
         {
             if (ReadConnection() is not { } connection) return "offline";
-            using var message = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(connection.PolicyUrl), "requests")) { Content = JsonContent.Create(request, options: PolicyEngine.Json) };
-            message.Headers.Authorization = new("Bearer", connection.Token);
-            using var response = await http.SendAsync(message, stop);
+            using var response = await Call(connection, HttpMethod.Post, "requests", stop, JsonContent.Create(request, options: PolicyEngine.Json));
             if (response.IsSuccessStatusCode) return request.App == "chores" ? "saved" : "sent";
             return (int)response.StatusCode is >= 400 and < 500 ? "rejected" : "offline";
         }
@@ -158,14 +169,11 @@ public sealed class Worker : BackgroundService
     }
 
     // The states of the child's requests, shown by the tray.
-    async Task ReadRequests(CancellationToken stop)
+    async Task ReadRequests(Connection connection, CancellationToken stop)
     {
         try
         {
-            if (ReadConnection() is not { } connection) return;
-            using var message = new HttpRequestMessage(HttpMethod.Get, new Uri(new Uri(connection.PolicyUrl), "requests"));
-            message.Headers.Authorization = new("Bearer", connection.Token);
-            using var response = await http.SendAsync(message, stop);
+            using var response = await Call(connection, HttpMethod.Get, "requests", stop);
             response.EnsureSuccessStatusCode();
             requests = (await response.Content.ReadFromJsonAsync<RequestStatus>(PolicyEngine.Json, stop))?.Requests;
         }
@@ -273,13 +281,12 @@ public sealed class Worker : BackgroundService
             checkpoint.SaveWhenDue(uptime, () => history.Save(HistoryPath));
             played = [.. history.Counters.Where(c => c.Day == day && !c.App.StartsWith("__")).Select(c => new PlayedGame(c.App, (int)c.Seconds))];
         }
-        Directory.CreateDirectory(root);
         budget.Save(BudgetPath);
 
         var status = DisplayStatus.Create(policy, now, sync, requests);
         return status with
         {
-            Rules = [.. status.Rules.Select(r => r with { BudgetBlocked = remaining == 0 && PolicyEngine.UsesBudget(policy, r.AsRule(), now) && BudgetStops("") })],
+            Rules = [.. status.Rules.Select(r => r with { BudgetBlocked = PolicyEngine.UsesBudget(policy, r.AsRule(), now) && BudgetStops("") })],
             ClosingGames = [.. closing],
             RunningGames = [.. games.Values.Select(g => g.App).Distinct().Select(app => new RunningGame(app, Budgeted(app), PolicyEngine.HasExtraTime(RuleOf(app), now)))],
             BudgetRemainingSeconds = remaining,
