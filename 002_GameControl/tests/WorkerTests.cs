@@ -128,9 +128,7 @@ public sealed class WorkerTests : IDisposable
             rsa.ImportFromPem(key);
             var stored = JsonNode.Parse(Convert.FromBase64String(JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "policy.json")))!["payload"]!.GetValue<string>()))!;
             stored["issued_at"] = DateTimeOffset.UtcNow.AddMinutes(4);
-            var payload = Encoding.UTF8.GetBytes(stored.ToJsonString());
-            File.WriteAllText(Path.Combine(Root, "policy.json"), JsonSerializer.Serialize(new Envelope(Convert.ToBase64String(payload),
-                Convert.ToBase64String(rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)), "RS256"), PolicyEngine.Json));
+            File.WriteAllText(Path.Combine(Root, "policy.json"), FamilyServer.Envelope(Encoding.UTF8.GetBytes(stored.ToJsonString()), rsa));
             var started = DateTimeOffset.UtcNow;
             Assert.Equal("schedule", (await Run(s => s.UpdatedAt > started.AddSeconds(2))).Rules.Single().Mode);
         }

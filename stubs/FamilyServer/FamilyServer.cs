@@ -25,6 +25,16 @@ public static class FamilyServer
         }
         """;
 
+    static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+
+    // The signed envelope both servers answer with: the payload's bytes signed RS256.
+    public static string Envelope(byte[] payload, RSA key) => JsonSerializer.Serialize(new
+    {
+        payload = Convert.ToBase64String(payload),
+        signature = Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)),
+        algorithm = "RS256"
+    });
+
     public static WebApplication Start(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -55,13 +65,7 @@ public static class FamilyServer
             var policy = JsonNode.Parse(File.ReadAllText(parent))!["policy"]!.AsObject();
             policy["device_id"] = connection["device_id"]!.DeepClone();
             policy["issued_at"] = DateTimeOffset.UtcNow;
-            var payload = Encoding.UTF8.GetBytes(policy.ToJsonString());
-            return Results.Json(new
-            {
-                payload = Convert.ToBase64String(payload),
-                signature = Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)),
-                algorithm = "RS256"
-            });
+            return Results.Text(Envelope(Encoding.UTF8.GetBytes(policy.ToJsonString()), key), "application/json");
         });
         // A time request waits in the parent's file, where the parent sets its status; a chore tick
         // is applied to the policy's checklist at once, against the revision the child saw.
@@ -89,7 +93,7 @@ public static class FamilyServer
                 request["at"] = DateTimeOffset.UtcNow;
                 state["requests"]!.AsArray().Add(request);
             }
-            File.WriteAllText(parent, state.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(parent, state.ToJsonString(Indented));
             return Results.Ok();
         });
         app.MapGet("/requests", () => Results.Json(new
@@ -108,7 +112,7 @@ public static class FamilyServer
         // The address is known only once listening (a port of 0 picks a free one).
         connection["policy_url"] = app.Urls.First().TrimEnd('/') + "/policy";
         connection["public_key"] = key.ExportSubjectPublicKeyInfoPem();
-        File.WriteAllText(connectionFile, connection.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(connectionFile, connection.ToJsonString(Indented));
         UpdateServer.Start(app, data);
         return app;
     }

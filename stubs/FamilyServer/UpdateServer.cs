@@ -27,7 +27,7 @@ public static class UpdateServer
         family.Lifetime.ApplicationStopping.Register(() => app.StopAsync().Wait());
     }
 
-    // The envelope DesktopRelease.Verify reads: the payload's bytes signed RS256.
+    // The envelope DesktopRelease.Verify reads, over the release's version, address, hash and size.
     public static string Release(string version, string setup)
     {
         var file = File.ReadAllBytes(setup);
@@ -39,12 +39,7 @@ public static class UpdateServer
         using var stream = typeof(UpdateServer).Assembly.GetManifestResourceStream("ReleaseKey")!;
         using var key = RSA.Create();
         key.ImportFromPem(new StreamReader(stream).ReadToEnd());
-        return JsonSerializer.Serialize(new
-        {
-            payload = Convert.ToBase64String(payload),
-            signature = Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)),
-            algorithm = "RS256"
-        });
+        return FamilyServer.Envelope(payload, key);
     }
 
     // The test authority and the certificate it issues for updates.example are made on the first
