@@ -27,11 +27,10 @@ public sealed class SetupTests : IDisposable
         return (process.ExitCode, output);
     }
 
-    // A copy of this setup file, changed, beside the setup's own dependencies.
+    // A copy of this setup file, changed, alone in a folder of its own, as a downloaded setup runs.
     static string SetupCopy(string name, byte[] content)
     {
-        var path = Path.Combine(Here, name);
-        File.Copy(SetupFile + ".config", path + ".config", true);
+        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName, name);
         File.WriteAllBytes(path, content);
         return path;
     }

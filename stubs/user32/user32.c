@@ -1,9 +1,10 @@
 /* Stand-in for the few user32.dll functions the tray and the setup call, for Mono off Windows.
- * Mono resolves [DllImport("user32.dll")] to a libuser32.so beside the exe; without one these
+ * Mono resolves [DllImport("user32.dll")] to a libuser32.so beside the exe or on the system's
+ * library path, where the README's Prerequisites build this one as the machine's; without one these
  * calls throw EntryPointNotFoundException. It is no window manager: it reports success where the
  * code only asks for something to be shown or placed, and knows no windows of other programs, so
  * the tray's game closer finds none to close and the setup finds no shell, hence no interactive
- * user. Built by user32.targets; see the README. */
+ * user. See the README. */
 #include <stdint.h>
 
 typedef int (*WindowCallback)(intptr_t window, intptr_t param);
