@@ -30,7 +30,7 @@ public sealed class SetupTests : IDisposable
     // A copy of this setup file, changed, alone in a folder of its own, as a downloaded setup runs.
     static string SetupCopy(string name, byte[] content)
     {
-        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName, name);
+        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Belvobex.Setup.Tests")).FullName, name);
         File.WriteAllBytes(path, content);
         return path;
     }
