@@ -112,6 +112,30 @@ public sealed class StatusWindowTests : IDisposable
         Assert.Contains(All(restarted), c => c.Text == "A parent added 15 minutes to today’s game time.");
     }
 
+    // A snapshot without a time zone reads as UTC: its chore shows, and ticking it sends the UTC
+    // day on the pipe, played here by the test.
+    [Fact]
+    public async Task TicksAChoreOfAStatusWithoutTimeZone()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var id = Guid.NewGuid().ToString();
+        Write(Status() with { Timezone = null, Chores = new(3, "2000-01-01", [], [new(id, now.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)now.DayOfWeek, "Feed the cat")]) });
+        using var window = Window();
+        window.RefreshStatus();
+        using var pipe = new System.IO.Pipes.NamedPipeServerStream("Belvobex.TimeRequests.v1", System.IO.Pipes.PipeDirection.InOut, 1, System.IO.Pipes.PipeTransmissionMode.Byte, System.IO.Pipes.PipeOptions.Asynchronous);
+        var served = Task.Run(async () =>
+        {
+            await pipe.WaitForConnectionAsync();
+            var line = await new StreamReader(pipe).ReadLineAsync();
+            var writer = new StreamWriter(pipe) { AutoFlush = true };
+            await writer.WriteLineAsync("saved");
+            return line;
+        });
+        All(window).OfType<CheckBox>().Single(c => c.Text == "Feed the cat").Checked = true;
+        while (!served.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.Equal($"{{\"app\":\"chores\",\"option\":\"done\",\"reason\":\"\",\"task_id\":\"{id}\",\"day\":\"{now:yyyy-MM-dd}\",\"revision\":3}}", await served);
+    }
+
     [DllImport("user32.dll")] static extern void FakeWindow(int process);
 
     [Fact]

@@ -34,8 +34,8 @@ public sealed record DesktopRelease(string Version,string Url,string Sha256,long
         return release;
     }
     /// <summary>
-    /// Compares against the three-part assembly version, so a newer fourth component alone is not
-    /// treated as newer.
+    /// Compares the release's first three parts (a missing third counts as 0) with the three-part
+    /// assembly version, so a newer fourth component alone is not treated as newer.
     /// </summary>
-    public bool IsNewer=>System.Version.Parse(Version)>System.Version.Parse(CurrentVersion);
+    public bool IsNewer=>System.Version.Parse(Version) is var v&&new System.Version(v.Major,v.Minor,Math.Max(v.Build,0))>System.Version.Parse(CurrentVersion);
 }

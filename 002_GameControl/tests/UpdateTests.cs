@@ -19,6 +19,9 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("99.0.0", (await PendingUpdate.Verify(dir, ReleaseKey(), default)).Version);
         File.WriteAllText(setup, "setup 98");
         await Assert.ThrowsAsync<InvalidDataException>(() => PendingUpdate.Verify(dir, ReleaseKey(), default));
+        // The running build, named in four parts, is no newer than itself.
+        File.WriteAllText(Path.Combine(dir, "release.json"), UpdateServer.Release(DesktopRelease.CurrentVersion + ".1", setup));
+        await Assert.ThrowsAsync<InvalidDataException>(() => PendingUpdate.Verify(dir, ReleaseKey(), default));
     }
 
     // A game the catalog names, in a session of its own as a desktop starts one: the idle check

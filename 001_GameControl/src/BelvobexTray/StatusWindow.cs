@@ -227,6 +227,7 @@ internal sealed partial class StatusWindow : Form
             played.Controls.Clear(); playedFingerprint = null;
             running.Text = "";
             games.Controls.Clear(); rows.Clear(); fingerprint = null;
+            choresPanel.Controls.Clear(); choresPanel.Visible = false; choresFingerprint = null;
             layout.Fit();
         }
     }
@@ -257,10 +258,10 @@ internal sealed partial class StatusWindow : Form
         {
             // Boxes can be ticked only while the data is fresh, so a change is never sent against
             // an old revision.
-            var box = new CheckBox { Text = task.Label, Checked = c.Done(task.Id, now, s.Timezone), Enabled = fresh, AutoSize = true, MaximumSize = new Size(410, 0), Margin = new Padding(0, 10, 0, 6) };
+            var box = new CheckBox { Text = task.Label, Checked = c.Done(task.Id, now, s.Timezone ?? "UTC"), Enabled = fresh, AutoSize = true, MaximumSize = new Size(410, 0), Margin = new Padding(0, 10, 0, 6) };
             // Setting Checked in the initializer happens before this handler is attached, so
             // building the list sends nothing.
-            box.CheckedChanged += async (_, _) => await CheckChore(task.Id, box.Checked, c, s.Timezone);
+            box.CheckedChanged += async (_, _) => await CheckChore(task.Id, box.Checked, c, s.Timezone ?? "UTC");
             choresPanel.Controls.Add(box);
         }
         choresPanel.Controls.Add(new Label { Text = L("Connect to the internet to save checkmarks. They reset at local midnight."), AutoSize = true, MaximumSize = new Size(410, 0), ForeColor = Color.DimGray });

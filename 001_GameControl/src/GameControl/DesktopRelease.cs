@@ -34,5 +34,5 @@ public sealed record DesktopRelease(string Version, string Url, string Sha256, l
             throw new InvalidDataException("Invalid update information.");
         return release;
     }
-    public bool IsNewer => System.Version.Parse(Version) > System.Version.Parse(CurrentVersion);
+    public bool IsNewer => System.Version.Parse(Version) is var v && new System.Version(v.Major, v.Minor, Math.Max(v.Build, 0)) > System.Version.Parse(CurrentVersion);
 }
