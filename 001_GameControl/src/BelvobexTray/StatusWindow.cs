@@ -238,9 +238,12 @@ internal sealed partial class StatusWindow : Form
         // checkbox whose handler is still awaiting.
         if (choresSending) return;
         var c = s.Chores;
+        // A status without a time zone reads as UTC, as in the rest of the window: the list, its
+        // checkmarks and the day a tick is sent for all use this one zone.
+        var zone = s.Timezone ?? "UTC";
         // Without a chore list, or on a day with no tasks, this is an empty array, so the loop
         // below adds nothing.
-        var today = c?.Today(now, s.Timezone ?? "UTC") ?? Array.Empty<ChoreTask>();
+        var today = c?.Today(now, zone) ?? Array.Empty<ChoreTask>();
         // The key includes the date and the freshness flag, so the list is rebuilt at a new day or
         // when the data goes stale, even if the chore data itself is unchanged.
         var key = JsonSerializer.Serialize(new { c?.Revision, c?.CompletedDay, Day = now.ToString("yyyy-MM-dd"), today, completed = c?.CompletedIds, fresh });
@@ -258,10 +261,10 @@ internal sealed partial class StatusWindow : Form
         {
             // Boxes can be ticked only while the data is fresh, so a change is never sent against
             // an old revision.
-            var box = new CheckBox { Text = task.Label, Checked = c.Done(task.Id, now, s.Timezone ?? "UTC"), Enabled = fresh, AutoSize = true, MaximumSize = new Size(410, 0), Margin = new Padding(0, 10, 0, 6) };
+            var box = new CheckBox { Text = task.Label, Checked = c.Done(task.Id, now, zone), Enabled = fresh, AutoSize = true, MaximumSize = new Size(410, 0), Margin = new Padding(0, 10, 0, 6) };
             // Setting Checked in the initializer happens before this handler is attached, so
             // building the list sends nothing.
-            box.CheckedChanged += async (_, _) => await CheckChore(task.Id, box.Checked, c, s.Timezone ?? "UTC");
+            box.CheckedChanged += async (_, _) => await CheckChore(task.Id, box.Checked, c, zone);
             choresPanel.Controls.Add(box);
         }
         choresPanel.Controls.Add(new Label { Text = L("Connect to the internet to save checkmarks. They reset at local midnight."), AutoSize = true, MaximumSize = new Size(410, 0), ForeColor = Color.DimGray });
