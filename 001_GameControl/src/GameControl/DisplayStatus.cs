@@ -30,9 +30,8 @@ public record DisplayStatus(
     [property: JsonPropertyName("budget_receipt_scope")] string? BudgetReceiptScope = null,
     [property: JsonPropertyName("budget_extra_minutes")] int? BudgetExtraMinutes = null,
     [property: JsonPropertyName("budget_day")] string? BudgetDay = null,
-    // ADR 0023.
     [property: JsonPropertyName("subscription_state")] string? SubscriptionState = null,
-    // ADR 0037 (v0.13.4): heads-up that a game ends in ~10 s, with dialog
+    // Heads-up that a game ends in ~10 s, with dialog
     // copy. Null when no stop is imminent. Display-only; never gates the
     // stop enforcement itself.
     [property: JsonPropertyName("game_stop")] GameStop? GameStop = null)
@@ -60,7 +59,7 @@ public record DisplayStatus(
             // series on the agent), so they never land in closing_games.
             ClosingGames: null,
             Chores: policy?.Chores,
-            // Same rule the server applies (ADR 0012): extra_minutes counts
+            // Same rule the server applies: extra_minutes counts
             // only while extra_day is still the local day.
             BudgetExtraMinutes: policy is null
                 ? null

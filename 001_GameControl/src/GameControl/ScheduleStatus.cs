@@ -1,11 +1,11 @@
 namespace GameControl;
 
-/// <summary>When does a rule next flip? Used for the tray menu (#1).</summary>
+/// <summary>When does a rule next flip? Used for the tray's status window.</summary>
 public static class ScheduleStatus
 {
     /// <summary>
     /// The next time at/after <paramref name="now"/> (minute precision) at
-    /// which the daily_limit rule's state differs from its state right now;
+    /// which the rule's state differs from its state right now;
     /// null if it never changes within the coming week. Considers the
     /// effective block (kids must see transitions caused by an active
     /// allowed_until extension) and countdown →blocked at OverrideUntil.
