@@ -9,20 +9,20 @@ static class InteractiveLaunch{
   [DllImport("user32.dll")]
   static extern IntPtr GetShellWindow();
   [DllImport("user32.dll")]
-  static extern uint GetWindowThreadProcessId(IntPtr w,out uint p);
+  static extern uint GetWindowThreadProcessId(IntPtr window,out uint processId);
   [DllImport("kernel32.dll",SetLastError=true)]
-  static extern SafeProcessHandle OpenProcess(uint a,bool i,uint p);
+  static extern SafeProcessHandle OpenProcess(uint access,bool inherit,uint processId);
   [DllImport("advapi32.dll",SetLastError=true)]
-  static extern bool OpenProcessToken(SafeProcessHandle p,uint a,out SafeAccessTokenHandle t);
+  static extern bool OpenProcessToken(SafeProcessHandle process,uint access,out SafeAccessTokenHandle token);
   [DllImport("advapi32.dll",SetLastError=true)]
-  static extern bool DuplicateTokenEx(SafeAccessTokenHandle t,uint a,IntPtr x,int i,int type,out SafeAccessTokenHandle d);
+  static extern bool DuplicateTokenEx(SafeAccessTokenHandle token,uint access,IntPtr attributes,int level,int type,out SafeAccessTokenHandle duplicate);
   enum TokenInformation{TokenElevation=20}
   [DllImport("advapi32.dll",SetLastError=true)]
-  static extern bool GetTokenInformation(SafeAccessTokenHandle t,int c,out int v,int size,out int needed);
+  static extern bool GetTokenInformation(SafeAccessTokenHandle token,int informationClass,out int value,int size,out int needed);
   [DllImport("userenv.dll",SetLastError=true)]
-  static extern bool CreateEnvironmentBlock(out IntPtr e,SafeAccessTokenHandle t,bool i);
+  static extern bool CreateEnvironmentBlock(out IntPtr environment,SafeAccessTokenHandle token,bool inherit);
   [DllImport("userenv.dll")]
-  static extern bool DestroyEnvironmentBlock(IntPtr e);
+  static extern bool DestroyEnvironmentBlock(IntPtr environment);
   [DllImport("advapi32.dll",SetLastError=true,CharSet=CharSet.Unicode)]
   static extern bool CreateProcessAsUserW(SafeAccessTokenHandle token,string? app,
     System.Text.StringBuilder command,IntPtr attrs,IntPtr threadAttrs,bool inherit,
@@ -32,7 +32,7 @@ static class InteractiveLaunch{
     int logonFlags,string? app,System.Text.StringBuilder command,int flags,
     IntPtr env,string? dir,ref Startup startup,out ProcessInfo process);
   [DllImport("kernel32.dll")]
-  static extern bool CloseHandle(IntPtr h);
+  static extern bool CloseHandle(IntPtr handle);
   [StructLayout(LayoutKind.Sequential)]
   struct ProcessInfo{public IntPtr process,thread;public uint processId,threadId;}
   [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)]
@@ -42,8 +42,8 @@ static class InteractiveLaunch{
   internal static bool Start(string executable){
    // Uses the desktop shell window to find the interactive user's Explorer; with no shell window
    // there is no user to launch for, so it returns false.
-   try{var s=GetShellWindow();if(s==IntPtr.Zero)return false;
-    GetWindowThreadProcessId(s,out var p);return StartForShell(executable,(int)p);}
+   try{var window=GetShellWindow();if(window==IntPtr.Zero)return false;
+    GetWindowThreadProcessId(window,out var shellPid);return StartForShell(executable,(int)shellPid);}
    catch(Win32Exception){return false;}}
   /// <summary>
   /// With systemUpdate the caller must run as LocalSystem and the target must be the Windows-folder
@@ -60,45 +60,45 @@ static class InteractiveLaunch{
    }else if(shell.SessionId!=Process.GetCurrentProcess().SessionId)return false;
    // 0x1000 is PROCESS_QUERY_LIMITED_INFORMATION, the least access that still allows opening the
    // token.
-   using var s=OpenProcess(0x1000,false,(uint)shellPid);
+   using var handle=OpenProcess(0x1000,false,(uint)shellPid);
    // 0xa asks for TOKEN_DUPLICATE plus TOKEN_QUERY, enough to copy the token and read its
    // elevation.
-   if(s.IsInvalid||!OpenProcessToken(s,0xa,out var t))return false;
+   if(handle.IsInvalid||!OpenProcessToken(handle,0xa,out var token))return false;
    // Makes a primary token (type 1) at impersonation level 2 with MAXIMUM_ALLOWED, since process
    // creation needs a primary token.
-   using(t){if(!DuplicateTokenEx(t,0x02000000,IntPtr.Zero,2,1,out var d))return false;
-    using(d){
+   using(token){if(!DuplicateTokenEx(token,0x02000000,IntPtr.Zero,2,1,out var primary))return false;
+    using(primary){
     // Refuses an elevated shell token so the app never starts with administrator rights; a failed
     // query is treated the same way.
-    if(!GetTokenInformation(d,(int)TokenInformation.TokenElevation,
+    if(!GetTokenInformation(primary,(int)TokenInformation.TokenElevation,
      out var elevated,4,out _)||elevated!=0)return false;
     // The block is built from the user's token so the child gets that user's profile variables
     // rather than this process's.
-    if(!CreateEnvironmentBlock(out var e,d,false))return false;
+    if(!CreateEnvironmentBlock(out var environment,primary,false))return false;
     // Puts the window on the interactive desktop of winsta0; cb must equal the marshalled struct
     // size.
-    try{var attributes=Marshal.SizeOf<Startup>();var info=new Startup{cb=attributes,desktop="winsta0\\default"};
+    try{var info=new Startup{cb=Marshal.SizeOf<Startup>(),desktop="winsta0\\default"};
      // The path is quoted so spaces survive; only the non-update launch passes --show.
      var command=new System.Text.StringBuilder("\""+executable+(systemUpdate?"\"":"\" --show"));
      // A LocalSystem caller can use CreateProcessAsUser, while an ordinary caller uses
      // CreateProcessWithToken; 0x400 is CREATE_UNICODE_ENVIRONMENT, which the Unicode block
      // requires.
      bool created=systemUpdate
-      ?CreateProcessAsUserW(d,executable,command,IntPtr.Zero,IntPtr.Zero,false,
-       0x00000400,e,Path.GetDirectoryName(executable),ref info,out var process)
-      :CreateProcessWithTokenW(d,0,executable,command,0x00000400,e,
+      ?CreateProcessAsUserW(primary,executable,command,IntPtr.Zero,IntPtr.Zero,false,
+       0x00000400,environment,Path.GetDirectoryName(executable),ref info,out var process)
+      :CreateProcessWithTokenW(primary,0,executable,command,0x00000400,environment,
        Path.GetDirectoryName(executable),ref info,out process);
      // Both returned handles are closed at once because the launched process is not tracked.
      if(!created)return false;CloseHandle(process.thread);CloseHandle(process.process);return true;
-    }finally{DestroyEnvironmentBlock(e);}}}}
+    }finally{DestroyEnvironmentBlock(environment);}}}}
    catch(Exception ex)when(ex is Win32Exception||ex is InvalidOperationException||ex is ArgumentException){return false;}}
   /// <summary>
   /// Tries every Explorer process so each signed-in session gets one launch; failures are ignored
   /// per session.
   /// </summary>
   internal static void StartForLoggedOnUsers(string executable){
-   foreach(var p in Process.GetProcessesByName("explorer"))
-    using(p)StartForShell(executable,p.Id,true);}}
+   foreach(var explorer in Process.GetProcessesByName("explorer"))
+    using(explorer)StartForShell(executable,explorer.Id,true);}}
 
 static class Program
 {
