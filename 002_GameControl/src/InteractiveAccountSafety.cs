@@ -136,16 +136,16 @@ public static class InteractiveAccountSafety
             var count = Marshal.ReadInt32(buffer);
             // The group array starts after the count plus any padding; on 64-bit that offset is 8,
             // not 4.
-            var length = Marshal.OffsetOf<FirstGroup>(nameof(FirstGroup.Group)).ToInt32();
+            var offset = Marshal.OffsetOf<FirstGroup>(nameof(FirstGroup.Group)).ToInt32();
             var itemSize = Marshal.SizeOf<SidAndAttributes>();
             // Ensures every group entry lies inside the buffer before reading; the long product
             // avoids int overflow.
-            if (count < 0 || count > 4096 || length + (long)count * itemSize > required)
+            if (count < 0 || count > 4096 || offset + (long)count * itemSize > required)
                 return "unknown";
             for (var index = 0; index < count; index++)
             {
                 var item = Marshal.PtrToStructure<SidAndAttributes>(
-                    nint.Add(buffer, length + index * itemSize));
+                    nint.Add(buffer, offset + index * itemSize));
                 var sid = new System.Security.Principal.SecurityIdentifier(item.Sid);
                 // Any group matching the Administrators SID counts, whatever its attribute flags.
                 if (sid.IsWellKnown(

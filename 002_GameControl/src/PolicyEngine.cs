@@ -12,36 +12,35 @@ public static class PolicyEngine {
     public static Policy Verify(string input,Connection connection,DateTimeOffset? minimumIssuedAt=null){
         // The limit counts UTF-16 characters of the whole envelope, not payload bytes.
         if(input.Length>262144)throw new InvalidDataException("Policy too large");
-        var env=JsonSerializer.Deserialize<Envelope>(input,Json)??throw new InvalidDataException("Missing envelope");
-        if(env.Algorithm!="RS256")throw new InvalidDataException("Unsupported signature algorithm");
-        var raw=Convert.FromBase64String(env.Payload);
-        var sig=Convert.FromBase64String(env.Signature);
+        var envelope=JsonSerializer.Deserialize<Envelope>(input,Json)??throw new InvalidDataException("Missing envelope");
+        if(envelope.Algorithm!="RS256")throw new InvalidDataException("Unsupported signature algorithm");
+        var raw=Convert.FromBase64String(envelope.Payload);
+        var signature=Convert.FromBase64String(envelope.Signature);
         using var rsa=RSA.Create();
-        rsa.ImportFromPem(connection.PublicKey.AsSpan());
-        if(!rsa.VerifyData(raw,sig,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1))throw new InvalidDataException("Invalid signature");
-        var p=JsonSerializer.Deserialize<Policy>(raw,Json)??throw new InvalidDataException("Missing policy");
+        rsa.ImportFromPem(connection.PublicKey);
+        if(!rsa.VerifyData(raw,signature,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1))throw new InvalidDataException("Invalid signature");
+        var policy=JsonSerializer.Deserialize<Policy>(raw,Json)??throw new InvalidDataException("Missing policy");
         // Fixed fields must match exactly: a policy signed for another device, or with a poll
         // interval other than 60 seconds, is rejected even with a valid signature.
-        if(p.SchemaVersion!=1||p.DeviceId!=connection.DeviceId||p.PollSeconds!=60||p.Rules==null||p.Rules.Length>30)throw new InvalidDataException("Unsupported policy");
+        if(policy.SchemaVersion!=1||policy.DeviceId!=connection.DeviceId||policy.PollSeconds!=60||policy.Rules==null||policy.Rules.Length>30)throw new InvalidDataException("Unsupported policy");
         // Allows five minutes of clock skew into the future; minimumIssuedAt rejects a policy
         // older than one already accepted.
-        if(p.IssuedAt>DateTimeOffset.UtcNow.AddMinutes(5)||(minimumIssuedAt!=null&&p.IssuedAt<minimumIssuedAt.Value))throw new InvalidDataException("Policy time rejected");
+        if(policy.IssuedAt>DateTimeOffset.UtcNow.AddMinutes(5)||(minimumIssuedAt!=null&&policy.IssuedAt<minimumIssuedAt.Value))throw new InvalidDataException("Policy time rejected");
         // Called only for its exception: an unknown zone id fails here instead of later in
         // IsAllowed.
-        TimeZoneInfo.FindSystemTimeZoneById(p.Timezone);
+        TimeZoneInfo.FindSystemTimeZoneById(policy.Timezone);
         // A temporary routine may last at most 91 days and must start within 91 days of issue.
-        if(p.TemporarySchedule is {} ts&&(ts.StartsAt>=ts.EndsAt||ts.EndsAt-ts.StartsAt>TimeSpan.FromDays(91)||ts.StartsAt>p.IssuedAt.AddDays(91)||ts.Rules==null||ts.Rules.Length>30))throw new InvalidDataException("Invalid temporary routine");
-        if(p.TemporarySchedule is {} scheduleForRules)ValidateRules(scheduleForRules.Rules,scheduleForRules.DailyBudget,p.IssuedAt);
+        if(policy.TemporarySchedule is {} temporary&&(temporary.StartsAt>=temporary.EndsAt||temporary.EndsAt-temporary.StartsAt>TimeSpan.FromDays(91)||temporary.StartsAt>policy.IssuedAt.AddDays(91)||temporary.Rules==null||temporary.Rules.Length>30))throw new InvalidDataException("Invalid temporary routine");
+        if(policy.TemporarySchedule is {} scheduleForRules)ValidateRules(scheduleForRules.Rules,scheduleForRules.DailyBudget,policy.IssuedAt);
         // A game stop must carry a GUID id, last at most 26 hours, and start no later than five
         // minutes after issue.
-        if(p.GameStop is {} stop&&(!Guid.TryParse(stop.Id,out _)||stop.Action is not ("stop"or"notify"or"finish"or"grace")||stop.StartsAt>=stop.EndsAt||stop.EndsAt-stop.StartsAt>TimeSpan.FromHours(26)||stop.StartsAt>p.IssuedAt.AddMinutes(5)))throw new InvalidDataException("Invalid game stop");
-        p.Chores?.Validate();
-        ValidateRules(p.Rules,p.DailyBudget,p.IssuedAt);
-        return p;
+        if(policy.GameStop is {} stop&&(!Guid.TryParse(stop.Id,out _)||stop.Action is not ("stop"or"notify"or"finish"or"grace")||stop.StartsAt>=stop.EndsAt||stop.EndsAt-stop.StartsAt>TimeSpan.FromHours(26)||stop.StartsAt>policy.IssuedAt.AddMinutes(5)))throw new InvalidDataException("Invalid game stop");
+        policy.Chores?.Validate();
+        ValidateRules(policy.Rules,policy.DailyBudget,policy.IssuedAt);
+        return policy;
     }
     static void ValidateRules(Rule[] rules,BudgetLimit? budget,DateTimeOffset issuedAt) {
-        var b=budget;
-        if(b!=null&&((b.WeekdayMinutes is<15 or>720)||(b.WeekendMinutes is<15 or>720)||(b.ExtraMinutes is<-720 or>720)||(b.ExtraDay!=null&&!DateOnly.TryParseExact(b.ExtraDay,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out _))||(b.ExtraMinutes!=0&&b.ExtraDay==null)||b.Scope is not("selected"or"all_known")||b.Action is not("stop"or"notify"or"finish"or"grace")))throw new InvalidDataException("Invalid daily budget");
+        if(budget!=null&&((budget.WeekdayMinutes is<15 or>720)||(budget.WeekendMinutes is<15 or>720)||(budget.ExtraMinutes is<-720 or>720)||(budget.ExtraDay!=null&&!DateOnly.TryParseExact(budget.ExtraDay,"yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out _))||(budget.ExtraMinutes!=0&&budget.ExtraDay==null)||budget.Scope is not("selected"or"all_known")||budget.Action is not("stop"or"notify"or"finish"or"grace")))throw new InvalidDataException("Invalid daily budget");
         var seen=new HashSet<string>();
         foreach(var rule in rules) {
             // Override mode and override end must be set together or not at all; overrides expire

@@ -37,13 +37,13 @@ public static class RequestPipe {
                 string response="invalid";
                 // A request must end with a newline inside the 4096 byte buffer; anything longer
                 // is answered "invalid".
-                if(count>0&&count<4096&&buffer[count-1]=='\n'){
-                    var r=JsonSerializer.Deserialize<TimeRequest>(buffer.AsSpan(0,count),PolicyEngine.Json);
-                    if(r!=null&&Valid(r)){
+                if(count>0&&count<buffer.Length&&buffer[count-1]=='\n'){
+                    var request=JsonSerializer.Deserialize<TimeRequest>(buffer.AsSpan(0,count),PolicyEngine.Json);
+                    if(request!=null&&Valid(request)){
                         // Non-chore requests share one 10 second throttle across all clients;
                         // chore updates are exempt.
-                        if(r.App!="chores"&&DateTimeOffset.UtcNow-last<TimeSpan.FromSeconds(10))response="wait";
-                        else {last=DateTimeOffset.UtcNow;response=await submit(r,deadline.Token);}
+                        if(request.App!="chores"&&DateTimeOffset.UtcNow-last<TimeSpan.FromSeconds(10))response="wait";
+                        else {last=DateTimeOffset.UtcNow;response=await submit(request,deadline.Token);}
                     }
                 }
                 // Every connection gets exactly one reply line, including "invalid" and "wait".

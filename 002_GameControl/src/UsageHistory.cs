@@ -15,7 +15,7 @@ public sealed class UsageHistory
     public long DeviceId { get; set; }
     string previousDay = "";
     HashSet<string> previousGames = new();
-    double? previous;
+    double? previousUptime;
 
     public void Tick(DateTimeOffset now, string timezone, double uptime, IEnumerable<string> games)
     {
@@ -23,7 +23,7 @@ public sealed class UsageHistory
         var day = TimeZoneInfo.ConvertTime(now, TimeZoneInfo.FindSystemTimeZoneById(timezone)).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         var current = games.ToHashSet(StringComparer.Ordinal);
         // Monotonic uptime, not subtraction of possibly corrected wall clocks.
-        var seconds = previous.HasValue ? uptime - previous.Value : 0;
+        var seconds = previousUptime.HasValue ? uptime - previousUptime.Value : 0;
         // Intersection is only a proven overlap. Union would add a full-catalog second
         // to every session once any past sighting exists; disjoint transitions count
         // once only as `__total__`, without partitioning one process bucket among games.
@@ -41,7 +41,7 @@ public sealed class UsageHistory
             }
         }
         // The baseline always advances, even when the interval was rejected.
-        previous = uptime; previousDay = day; previousGames = current;
+        previousUptime = uptime; previousDay = day; previousGames = current;
         // Keeps 35 days including today; for 2024-03-10 the cutoff is 2024-02-05, and the ordinal
         // comparison works because the keys are fixed-width ISO dates.
         var cutoff = DateOnly.ParseExact(day, "yyyy-MM-dd").AddDays(-34).ToString("yyyy-MM-dd");
