@@ -6,19 +6,18 @@ using System.Runtime.InteropServices;
 namespace GameControl;
 
 /// <summary>
-/// Client-side predicate shared by the idle gate and the headless publisher. Each
-/// process is examined independently and either proof of a possible game wins, so
-/// one process disappearing between the snapshot and module-path read cannot
-/// discard a different game only because its publication was already queued.
+/// Whether a game may be running, asked before a staged update is installed. Each
+/// process is examined independently and any proof of a possible game wins, so
+/// one process disappearing between the snapshot and its module-path read cannot
+/// hide a game in another.
 /// </summary>
 public static class UpdateActivity
 {
     /// <summary>
-    /// Every catalog executable is an unconditional proof. Launchers and the
-    /// single-EXE IIDX runtime need command-line proof: general launchers are stable
-    /// roots, while the exact IIDX token selects only the stable IIDX root
-    /// (`java` is a client-only substring candidate for multiple Beatoraja roots).
-    /// Paths and Store package identities are client evidence only.
+    /// Every catalog executable is proof by its name alone, but for the hosts that
+    /// other programs share: busybox64 never counts, Windows10Universal counts unless
+    /// its path rules out Roblox, and the dotnet and Java runtimes count only when
+    /// their command line names a game.
     /// Access denial or WMI failure while reading a command line fails closed;
     /// a process that exited before it could be queried is skipped.
     /// </summary>
