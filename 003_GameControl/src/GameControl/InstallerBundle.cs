@@ -13,14 +13,14 @@ public static class InstallerBundle
   // Without the marker this is treated as a plain installer with no embedded connection.
   if(!end.SequenceEqual(marker))return null;
   stream.Seek(-marker.Length-4,SeekOrigin.End);
-  Span<byte> length=stackalloc byte[4];
-  stream.ReadExactly(length);
-  int n=System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(length);
+  Span<byte> size=stackalloc byte[4];
+  stream.ReadExactly(size);
+  int length=System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(size);
   // The length must be 2 to 16384 and fit in the file before the trailer.
-  if(n<2||n>16384||n>stream.Length-marker.Length-4)
+  if(length<2||length>16384||length>stream.Length-marker.Length-4)
    throw new InvalidDataException("Invalid personal installer. Download it again from your dashboard.");
-  stream.Seek(-marker.Length-4-n,SeekOrigin.End);
-  byte[] json=new byte[n];stream.ReadExactly(json);
+  stream.Seek(-marker.Length-4-length,SeekOrigin.End);
+  byte[] json=new byte[length];stream.ReadExactly(json);
   return System.Text.Encoding.UTF8.GetString(json);
  }
 }

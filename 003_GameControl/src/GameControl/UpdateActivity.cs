@@ -30,8 +30,8 @@ public static class UpdateActivity
                     name.Equals("javaw",StringComparison.OrdinalIgnoreCase))
                  {
                   // The command line is read through WMI because Process does not expose it.
-                  using var own=new ManagementObject("Win32_Process.Handle='"+process.Id+"'");
-                  if(GameCatalog.RuntimeBlocksUpdate(name,own["CommandLine"] as string))return true;
+                  using var wmiProcess=new ManagementObject("Win32_Process.Handle='"+process.Id+"'");
+                  if(GameCatalog.RuntimeBlocksUpdate(name,wmiProcess["CommandLine"] as string))return true;
                   continue;
                  }
                  return true;
