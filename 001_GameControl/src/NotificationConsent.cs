@@ -12,7 +12,7 @@ sealed class NotificationConsent : FlowLayoutPanel
     private readonly Label explanation;
     private readonly Button later;
     private readonly CheckBox enabled;
-    private bool painting;
+    private bool updating;
 
     /// <summary>
     /// Any read or parse failure counts as disabled and never declined, so the prompt shows.
@@ -34,9 +34,9 @@ sealed class NotificationConsent : FlowLayoutPanel
         later = new BrandButton { Text = TrayLanguage.Get("Not now"), Height = 44, Tag = "full-width" };
         var settings = new BrandButton { Text = TrayLanguage.Get("Windows notification settings"), Height = 44, Tag = "full-width" };
         settings.Click += (_, _) => { try { Process.Start(new ProcessStartInfo("ms-settings:notifications") { UseShellExecute = true }); } catch { } };
-        // The painting flag stops the programmatic Checked update in UpdateConnection from saving
+        // The updating flag stops the programmatic Checked update in UpdateConnection from saving
         // again.
-        enabled.CheckedChanged += (_, _) => { if (!painting) Save(enabled.Checked); };
+        enabled.CheckedChanged += (_, _) => { if (!updating) Save(enabled.Checked); };
         later.Click += (_, _) => Save(false);
         Controls.Add(explanation); Controls.Add(enabled); Controls.Add(later);
         Controls.Add(settings);
@@ -59,7 +59,7 @@ sealed class NotificationConsent : FlowLayoutPanel
     {
         Visible = connected;
         if (!connected) return;
-        var choice = Read(); painting = true; enabled.Checked = choice.Enabled; painting = false;
+        var choice = Read(); updating = true; enabled.Checked = choice.Enabled; updating = false;
         // A choice that was never made reads as declined at MinValue, so the prompt shows right
         // away. A refusal hides it for 45 days.
         var retry = !choice.Enabled && DateTimeOffset.UtcNow - choice.DeclinedAt >= TimeSpan.FromDays(45);

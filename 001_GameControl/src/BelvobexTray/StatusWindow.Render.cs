@@ -66,7 +66,7 @@ internal sealed partial class StatusWindow
                 // games only.
                 var ask = new BrandButton { Text = L("Ask for more time"), Width = 220, Height = 36, Visible = GameCatalog.Contains(app), Margin = new Padding(0, 6, 0, 0) };
                 ask.Click += async (_, _) => await Ask(app);
-                var row = (Head: new Label { AutoSize = true, Font = new Font(Font, FontStyle.Bold) }, Detail: new Label { AutoSize = true }, Reset: new Label { AutoSize = true, ForeColor = Color.DimGray }, Ask: (Button)ask);
+                var row = (Head: new Label { AutoSize = true, Font = new Font(Font, FontStyle.Bold) }, Detail: new Label { AutoSize = true }, Reset: new Label { AutoSize = true, ForeColor = Color.DimGray }, Ask: ask);
                 rows[app] = row;
                 var panel = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Margin = new Padding(0, 14, 0, 0) };
                 panel.Controls.AddRange(new Control[] { row.Head, row.Detail, row.Reset, ask });

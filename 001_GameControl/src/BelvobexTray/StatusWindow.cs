@@ -232,28 +232,28 @@ internal sealed partial class StatusWindow : Form
         }
     }
 
-    private void RenderChores(DisplayStatus s, DateTimeOffset now, bool fresh)
+    private void RenderChores(DisplayStatus status, DateTimeOffset now, bool fresh)
     {
         // While a checkmark is being sent, the panel is not rebuilt. Rebuilding would dispose the
         // checkbox whose handler is still awaiting.
         if (choresSending) return;
-        var c = s.Chores;
+        var chores = status.Chores;
         // A status without a time zone reads as UTC, as in the rest of the window: the list, its
         // checkmarks and the day a tick is sent for all use this one zone.
-        var zone = s.Timezone ?? "UTC";
+        var zone = status.Timezone ?? "UTC";
         // Without a chore list, or on a day with no tasks, this is an empty array, so the loop
         // below adds nothing.
-        var today = c?.Today(now, zone) ?? Array.Empty<ChoreTask>();
+        var today = chores?.Today(now, zone) ?? Array.Empty<ChoreTask>();
         // The key includes the date and the freshness flag, so the list is rebuilt at a new day or
         // when the data goes stale, even if the chore data itself is unchanged.
-        var key = JsonSerializer.Serialize(new { c?.Revision, c?.CompletedDay, Day = now.ToString("yyyy-MM-dd"), today, completed = c?.CompletedIds, fresh });
+        var key = JsonSerializer.Serialize(new { chores?.Revision, chores?.CompletedDay, Day = now.ToString("yyyy-MM-dd"), today, completed = chores?.CompletedIds, fresh });
         if (key == choresFingerprint) return; choresFingerprint = key;
         // Old controls are disposed, not just removed, because each rebuild creates new labels and
         // checkboxes.
         foreach (Control item in choresPanel.Controls.Cast<Control>().ToArray()) item.Dispose(); choresPanel.Controls.Clear();
         // An empty panel must be out of flow and must reserve no 12+12px.
-        choresPanel.Visible = c is not null;
-        if (c is null) return;
+        choresPanel.Visible = chores is not null;
+        if (chores is null) return;
         choresPanel.Controls.Add(new Label { Text = L("To do"), AutoSize = true, Font = new Font(Font.FontFamily, 15, FontStyle.Bold) });
         choresPanel.Controls.Add(new Label { Text = L("Check off today’s tasks before gaming. Normal gaming limits still apply."), AutoSize = true, MaximumSize = new Size(410, 0) });
         if (today.Length == 0) choresPanel.Controls.Add(new Label { Text = L("No tasks today."), AutoSize = true });
@@ -261,10 +261,10 @@ internal sealed partial class StatusWindow : Form
         {
             // Boxes can be ticked only while the data is fresh, so a change is never sent against
             // an old revision.
-            var box = new CheckBox { Text = task.Label, Checked = c.Done(task.Id, now, zone), Enabled = fresh, AutoSize = true, MaximumSize = new Size(410, 0), Margin = new Padding(0, 10, 0, 6) };
+            var box = new CheckBox { Text = task.Label, Checked = chores.Done(task.Id, now, zone), Enabled = fresh, AutoSize = true, MaximumSize = new Size(410, 0), Margin = new Padding(0, 10, 0, 6) };
             // Setting Checked in the initializer happens before this handler is attached, so
             // building the list sends nothing.
-            box.CheckedChanged += async (_, _) => await CheckChore(task.Id, box.Checked, c, zone);
+            box.CheckedChanged += async (_, _) => await CheckChore(task.Id, box.Checked, chores, zone);
             choresPanel.Controls.Add(box);
         }
         choresPanel.Controls.Add(new Label { Text = L("Connect to the internet to save checkmarks. They reset at local midnight."), AutoSize = true, MaximumSize = new Size(410, 0), ForeColor = Color.DimGray });
