@@ -49,7 +49,7 @@ public static class PolicyEngine {
             var windows=rule.Windows;
             if(windows!=null) {
                 if(windows.Length>14)throw new InvalidDataException("Too many windows");
-                foreach(var w in windows)if(w.Days is not {Length:>0 and<=7}||w.Days.Any(d=>d<1||d>7)||w.Days.Distinct().Count()!=w.Days.Length||!TimeOnly.TryParseExact(w.Start,"HH:mm",out var ws)||!TimeOnly.TryParseExact(w.End,"HH:mm",out var we)||ws==we)throw new InvalidDataException("Invalid window");
+                foreach(var window in windows)if(window.Days is not {Length:>0 and<=7}||window.Days.Any(d=>d<1||d>7)||window.Days.Distinct().Count()!=window.Days.Length||!TimeOnly.TryParseExact(window.Start,"HH:mm",out var windowStart)||!TimeOnly.TryParseExact(window.End,"HH:mm",out var windowEnd)||windowStart==windowEnd)throw new InvalidDataException("Invalid window");
             }
             if(rule.AllowedUntil>issuedAt.AddHours(26))throw new InvalidDataException("Invalid temporary permission");
             // Only one shared all_known rule is allowed per rule set.

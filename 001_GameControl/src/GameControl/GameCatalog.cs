@@ -27,8 +27,8 @@ public static class GameCatalog
             if (ProcessIndex.TryGetValue(name, out var games))
                 foreach (var g in games) if (found.Add(g.Key)) yield return g;
             // A Java host counts as Minecraft only if the catalog has a "minecraft" entry.
-            if ((name.Equals("java", StringComparison.OrdinalIgnoreCase) || name.Equals("javaw", StringComparison.OrdinalIgnoreCase)) && Games.TryGetValue("minecraft", out var mc) && found.Add(mc.Key))
-                yield return mc;
+            if ((name.Equals("java", StringComparison.OrdinalIgnoreCase) || name.Equals("javaw", StringComparison.OrdinalIgnoreCase)) && Games.TryGetValue("minecraft", out var minecraft) && found.Add(minecraft.Key))
+                yield return minecraft;
         }
     }
     public static bool IsGameRuntime(string app, string executable, string commandLine)
